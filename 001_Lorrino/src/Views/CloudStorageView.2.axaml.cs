@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Lorrino.Views;
+
+public partial class CloudStorageView : UserControl
+{
+}

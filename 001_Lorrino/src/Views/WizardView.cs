@@ -1,0 +1,10 @@
+using Avalonia.Controls;
+
+namespace Lorrino.Views {
+    public partial class WizardView : UserControl {
+        public WizardView() {
+            // Loads WizardView.axaml; its compiled bindings expect a WizardViewModel DataContext.
+            this.InitializeComponent();
+        }
+    }
+}
