@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace Lorrino.Services;
 
 internal sealed record HermesSetupResult(bool ContextCreated, bool SkillCreated)
