@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using Lorrino.Models;
 using Lorrino.Services.Platform;
 
 namespace Lorrino.Services;
