@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Lorrino.Terminal.Contracts;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 

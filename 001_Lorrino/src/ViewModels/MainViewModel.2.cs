@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Lorrino.Terminal.Contracts;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;

@@ -1,5 +1,4 @@
 using System.Windows.Input;
-using Lorrino.Terminal.Contracts;
 
 namespace Lorrino.ViewModels;
 
