@@ -2,7 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Lorrino.Services;
-using Lorrino.Services.Platform;
+using Lorrino.Dialogs;
 using Velopack;
 
 namespace Lorrino.ViewModels;
