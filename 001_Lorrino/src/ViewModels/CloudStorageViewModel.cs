@@ -304,7 +304,7 @@ public sealed class CloudStorageViewModel : ObservableObject
         try
         {
             CloudStorageService.SaveConfig(_config);
-            CloudStatus = "Nastavení uloženo.";
+            CloudStatus = "✓ Nastavení uloženo.";
         }
         catch (Exception ex)
         {
@@ -438,7 +438,7 @@ public sealed class CloudStorageViewModel : ObservableObject
             // thread after the await is dropped by the reference check instead of replacing the
             // final message.
             _backupCancellation = null;
-            CloudStatus = $"{providerName}: {result}";
+            CloudStatus = $"✓ {providerName}: {result}";
         }
         catch (Exception ex)
         {
