@@ -2,4 +2,12 @@
 # Starts the program from source with its stand-ins for what cannot be had on this machine.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
-exec dotnet run --project "$root/001_Lorrino/src/Lorrino.csproj" -- "$@"
+
+# The product's web backend: stubs/backend/server.py on a free loopback port, stopped when the program exits.
+coproc BACKEND { exec python3 "$root/stubs/backend/server.py" 0; }
+backend_pid=$BACKEND_PID
+trap 'kill "$backend_pid" 2>/dev/null || true' EXIT
+read -r backend_port <&"${BACKEND[0]}"
+export LORRINO_BACKEND_URL="http://127.0.0.1:$backend_port"
+
+dotnet run --project "$root/001_Lorrino/src/Lorrino.csproj" -- "$@"

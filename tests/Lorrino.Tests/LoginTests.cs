@@ -5,6 +5,7 @@ using Lorrino.ViewModels;
 
 namespace Lorrino.Tests;
 
+[Collection("backend")]
 public class LoginTests
 {
     [Theory]

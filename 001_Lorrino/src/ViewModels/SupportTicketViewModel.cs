@@ -21,7 +21,7 @@ public sealed class SupportTicketViewModel
     /// raw Kind string is shown instead.
     /// </summary>
     public string KindLabel =>
-        SupportService.Kinds.FirstOrDefault(k => k.Key == _ticket.Kind).Label ?? _ticket.Kind;
+        SupportService.Kinds.FirstOrDefault(k => k.Code == _ticket.Kind).Label ?? _ticket.Kind;
 
     public bool IsResolved => string.Equals(_ticket.Status, "resolved", System.StringComparison.OrdinalIgnoreCase);
     public string StatusText => IsResolved ? "vyřešeno" : "čeká na vyřízení";

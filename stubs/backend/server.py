@@ -1,0 +1,491 @@
+#!/usr/bin/env python3
+"""Stand-in for the product's web backend (the service at LORRINO_BACKEND_URL): sign-in, account, licence tier,
+billing, devices, runners, support tickets and the remote Hermes chat. Standard library only, all data in memory.
+
+    python3 stubs/backend/server.py PORT      (PORT 0 = any free port)
+
+It listens on 127.0.0.1 and prints the port it bound as the first line on stdout. Every account is free tier and
+billing answers unpaid (402). POST /v1/test/account is a test-only call (README): the program never makes it.
+"""
+import hashlib
+import hmac
+import json
+import re
+import secrets
+import sys
+import threading
+import traceback
+from datetime import datetime, timezone
+from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+from urllib.parse import parse_qs, urlsplit
+
+TIERS = ("free", "premium_1m", "premium_6m", "premium_1y", "fulltime")
+STATUSES = ("active", "suspended", "canceled", "expired")
+PLANS = {
+    "free": {"concurrent_runs": 1, "runners": 1, "rounds_per_run": 25, "history_days": 7},
+    "premium": {"concurrent_runs": 10, "runners": 3, "rounds_per_run": 100, "history_days": 90},
+    "fulltime": {"concurrent_runs": 20, "runners": 0, "rounds_per_run": 1000, "history_days": 0},
+}
+PRICES = {"monthly": 19900, "halfyear": 99900, "yearly": 179900, "fulltime": 499900}
+FEATURES = ("agent_runs", "gsd_orchestration", "tests_ci", "cloud_backup", "browser", "automation", "guided_workflow",
+            "ship", "worktrees", "evidence", "resume", "documentation", "plans", "prompts", "evals", "governance",
+            "mcp", "api_console", "onboarding")
+TICKET_KINDS = ("bug", "agent", "billing", "account", "other")
+MAX_DESCRIPTION = 10000
+MAX_BODY = 1 << 20
+UNPAID = "Platby nejsou v testovacím prostředí dostupné."
+
+# All state, guarded by STATE (a Condition, so that a handler may wait for a change, e.g. a long poll).
+STATE = threading.Condition()
+ACCOUNTS = {}        # e-mail -> account dict
+TOKENS = {}          # session token -> e-mail
+BROWSER_CODES = {}   # one-time dashboard code -> e-mail
+_ids = iter(range(1, 1 << 62))
+
+
+class ApiError(Exception):
+    def __init__(self, status, text):
+        super().__init__(text)
+        self.status, self.text = status, text
+
+
+class Stream:
+    """A text/event-stream answer: the chunks are written after the state lock is released."""
+    def __init__(self, events):
+        self.events = events
+
+
+class Request:
+    def __init__(self, handler, params, query, body):
+        self.headers, self.params, self.query, self.body = handler.headers, params, query, body
+        self.account = self.token = None
+
+
+def now():
+    return datetime.now(timezone.utc).isoformat(timespec="seconds").replace("+00:00", "Z")
+
+
+def iso(value):
+    if value is None:
+        return None
+    try:
+        parsed = datetime.fromisoformat(str(value).replace("Z", "+00:00"))
+    except ValueError:
+        raise ApiError(400, "Neplatné datum.")
+    if parsed.tzinfo is None:
+        parsed = parsed.replace(tzinfo=timezone.utc)
+    return parsed.astimezone(timezone.utc).isoformat(timespec="seconds").replace("+00:00", "Z")
+
+
+def hash_password(password, salt):
+    return hashlib.pbkdf2_hmac("sha256", password.encode("utf-8"), salt, 100_000)
+
+
+def level(account):
+    """The plan level the tier grants, by the same rule as the client's LicenseInfo.GateLevel."""
+    expires = account["expires_at"]
+    if account["status"] != "active" or (expires is not None and expires <= now()):
+        return "free"
+    if account["tier"] == "fulltime":
+        return "fulltime"
+    return "premium" if account["tier"].startswith("premium_") else "free"
+
+
+def text_field(body, name):
+    value = body.get(name, "")
+    if not isinstance(value, str):
+        raise ApiError(400, f"Pole „{name}“ musí být text.")
+    return value.strip()
+
+
+# ---- Route table: (method, path pattern, handler, needs a signed-in account) ----
+ROUTES = []
+
+
+def route(method, pattern, auth=True):
+    def add(handler):
+        ROUTES.append((method, re.compile(pattern), handler, auth))
+        return handler
+    return add
+
+
+# ---- Sign-in ----
+def credentials(body):
+    email, password = text_field(body, "email").lower(), body.get("password")
+    if not email or not isinstance(password, str) or not password:
+        raise ApiError(400, "Vyplň e-mail i heslo.")
+    return email, password
+
+
+def issue_token(email):
+    token = secrets.token_urlsafe(32)
+    TOKENS[token] = email
+    return {"token": token}
+
+
+@route("POST", "/v1/auth/register", auth=False)
+def register(req):
+    email, password = credentials(req.body)
+    if not re.fullmatch(r"[^@\s]+@[^@\s]+\.[^@\s]+", email):
+        raise ApiError(400, "Neplatná e-mailová adresa.")
+    if len(password) < 8:
+        raise ApiError(400, "Heslo musí mít aspoň 8 znaků.")
+    if email in ACCOUNTS:
+        raise ApiError(409, "Účet s tímto e-mailem už existuje.")
+    salt = secrets.token_bytes(16)
+    ACCOUNTS[email] = {
+        "email": email, "salt": salt, "hash": hash_password(password, salt),
+        "name": "", "organization": "", "role": "",
+        "tier": "free", "status": "active", "expires_at": None,
+        "gates": {}, "entitlements": {}, "channel": "release",
+        "devices": {}, "runners": {}, "incidents": [], "hermes_sessions": {},
+    }
+    return 201, issue_token(email)
+
+
+@route("POST", "/v1/auth/login", auth=False)
+def login(req):
+    email, password = credentials(req.body)
+    account = ACCOUNTS.get(email)
+    if account is None or not hmac.compare_digest(account["hash"], hash_password(password, account["salt"])):
+        raise ApiError(401, "Špatný e-mail nebo heslo.")
+    return issue_token(email)
+
+
+@route("POST", "/v1/auth/logout")
+def logout(req):
+    TOKENS.pop(req.token, None)
+    return 204, None
+
+
+@route("POST", "/v1/auth/browser-link")
+def browser_link(req):
+    code = secrets.token_urlsafe(16)
+    BROWSER_CODES[code] = req.account["email"]
+    return {"path": "/dashboard?code=" + code}
+
+
+@route("GET", "/dashboard", auth=False)
+def dashboard(req):
+    email = BROWSER_CODES.pop(req.query.get("code", [""])[0], None)
+    if email is None:
+        raise ApiError(403, "Odkaz už neplatí. Otevři dashboard znovu z aplikace.")
+    account = ACCOUNTS[email]
+    return {"email": email, "tier": account["tier"], "devices": len(account["devices"]),
+            "runners": len(account["runners"]), "incidents": len(account["incidents"])}
+
+
+# ---- Account and licence ----
+def me_of(account):
+    return {key: account[key] for key in ("email", "name", "organization", "role", "tier", "status", "expires_at")}
+
+
+@route("GET", "/v1/me")
+def get_me(req):
+    return me_of(req.account)
+
+
+@route("PATCH", "/v1/me")
+def patch_me(req):
+    for key in ("name", "organization", "role"):
+        if key in req.body:
+            req.account[key] = text_field(req.body, key)
+    return me_of(req.account)
+
+
+@route("GET", "/v1/limits")
+def limits(req):
+    lvl = level(req.account)
+    return {"level": lvl, "limits": PLANS[lvl], "plans": PLANS}
+
+
+@route("GET", "/v1/entitlements")
+def entitlements(req):
+    return {"entitlements": req.account["entitlements"]}
+
+
+@route("GET", "/v1/feature-gates")
+def feature_gates(req):
+    return {"gates": req.account["gates"]}
+
+
+@route("GET", "/v1/config/features")
+def features(req):
+    return {"features": {name: True for name in FEATURES}}
+
+
+@route("GET", "/v1/prices")
+def prices(req):
+    return {"prices": PRICES}
+
+
+@route("GET", "/v1/updates/channel")
+def update_channel(req):
+    return {"channel": req.account["channel"]}
+
+
+@route("POST", "/v1/billing/checkout")
+def checkout(req):
+    if req.body.get("tier") not in TIERS[1:]:
+        raise ApiError(400, "Neznámý tarif.")
+    raise ApiError(402, UNPAID)
+
+
+@route("POST", "/v1/billing/portal")
+def portal(req):
+    raise ApiError(402, UNPAID)
+
+
+# ---- Devices and runners ----
+def find(items, item_id, missing):
+    item = items.get(int(item_id))
+    if item is None:
+        raise ApiError(404, missing)
+    return item
+
+
+@route("POST", "/v1/devices")
+def report_device(req):
+    name = text_field(req.body, "name")
+    if not name:
+        raise ApiError(400, "Chybí název zařízení.")
+    devices = req.account["devices"]
+    device = next((d for d in devices.values() if d["name"] == name), None)
+    if device is None:
+        device = {"id": next(_ids), "name": name}
+        devices[device["id"]] = device
+    device.update(os=text_field(req.body, "os"), status=text_field(req.body, "status") or "online", last_seen_at=now())
+    return device
+
+
+@route("GET", "/v1/devices")
+def list_devices(req):
+    return list(req.account["devices"].values())
+
+
+@route("DELETE", r"/v1/devices/(\d+)")
+def delete_device(req):
+    device = find(req.account["devices"], req.params[0], "Zařízení nenalezeno.")
+    del req.account["devices"][device["id"]]
+    return 204, None
+
+
+@route("POST", "/v1/runners")
+def register_runner(req):
+    machine_key = text_field(req.body, "machine_key")
+    if not machine_key:
+        raise ApiError(400, "Chybí klíč stroje.")
+    runners = req.account["runners"]
+    runner = next((r for r in runners.values() if r["machine_key"] == machine_key), None)
+    if runner is None:
+        allowed = PLANS[level(req.account)]["runners"]
+        if 0 < allowed <= len(runners):
+            raise ApiError(402, f"Tvůj plán dovoluje nejvýš {allowed} počítač(e) s runnerem. "
+                                "Odeber jiný, nebo přejdi na vyšší plán.")
+        runner = {"id": next(_ids), "machine_key": machine_key}
+        runners[runner["id"]] = runner
+    runner.update(name=text_field(req.body, "name") or machine_key, os=text_field(req.body, "os"),
+                  version=text_field(req.body, "app_version"), status="online", last_seen_at=now())
+    return public_runner(runner)
+
+
+def public_runner(runner):
+    return {key: value for key, value in runner.items() if key != "machine_key"}
+
+
+@route("GET", "/v1/runners")
+def list_runners(req):
+    return [public_runner(r) for r in req.account["runners"].values()]
+
+
+@route("DELETE", r"/v1/runners/(\d+)")
+def delete_runner(req):
+    runner = find(req.account["runners"], req.params[0], "Runner nenalezen.")
+    del req.account["runners"][runner["id"]]
+    return 204, None
+
+
+# ---- Run dispatch (notes/2-agent.md §3.2) ----
+
+
+# ---- Support tickets ----
+@route("POST", "/v1/incidents")
+def create_incident(req):
+    kind, description = text_field(req.body, "kind"), text_field(req.body, "description")
+    if kind not in TICKET_KINDS:
+        raise ApiError(400, "Neznámý druh hlášení.")
+    if not description:
+        raise ApiError(400, "Chybí popis problému.")
+    if len(description) > MAX_DESCRIPTION:
+        raise ApiError(413, "Popis je příliš dlouhý.")
+    ticket = {"id": next(_ids), "kind": kind, "status": "open", "reason": description, "action": None,
+              "created_at": now(), "resolved_at": None}
+    req.account["incidents"].append(ticket)
+    return 201, ticket
+
+
+@route("GET", "/v1/incidents")
+def list_incidents(req):
+    return list(reversed(req.account["incidents"]))
+
+
+# ---- Remote Hermes (OpenAI-style chat; needs the hermes_remote entitlement) ----
+def hermes_licensed(req):
+    if req.account["entitlements"].get("hermes_remote") is not True:
+        raise ApiError(403, "Hermes Remote není součástí tvé licence.")
+
+
+@route("GET", "/v1/hermes/v1/models")
+def hermes_models(req):
+    hermes_licensed(req)
+    return {"object": "list", "data": [{"id": "hermes-agent", "object": "model", "owned_by": "lorrino"}]}
+
+
+@route("POST", "/v1/hermes/v1/chat/completions")
+def hermes_chat(req):
+    hermes_licensed(req)
+    messages = req.body.get("messages")
+    prompts = [m.get("content") for m in messages or [] if isinstance(m, dict) and m.get("role") == "user"]
+    if not prompts or not isinstance(prompts[-1], str) or not prompts[-1].strip():
+        raise ApiError(400, "Chybí zpráva uživatele.")
+    sessions = req.account["hermes_sessions"]
+    session = req.headers.get("X-Hermes-Session-Id") or "bez-relace"
+    sessions[session] = sessions.get(session, 0) + 1
+    reply = f"Hermes (zpráva {sessions[session]} v relaci): přijal jsem „{prompts[-1].strip()}“."
+    model = req.body.get("model") or "hermes-agent"
+    if not req.body.get("stream"):
+        return {"object": "chat.completion", "model": model,
+                "choices": [{"index": 0, "message": {"role": "assistant", "content": reply},
+                             "finish_reason": "stop"}]}
+    chunk_id = "chatcmpl-" + secrets.token_hex(8)
+    pieces = re.findall(r"\S+\s*", reply)
+    events = [{"id": chunk_id, "object": "chat.completion.chunk", "model": model,
+               "choices": [{"index": 0, "delta": {"role": "assistant", "content": piece} if i == 0 else
+                            {"content": piece}, "finish_reason": None}]} for i, piece in enumerate(pieces)]
+    return Stream(events)
+
+
+# ---- Test-only: the program never makes this call (README) ----
+@route("POST", "/v1/test/account", auth=False)
+def test_account(req):
+    account = ACCOUNTS.get(text_field(req.body, "email").lower())
+    if account is None:
+        raise ApiError(404, "Účet neexistuje.")
+    body = req.body
+    if "tier" in body and body["tier"] not in TIERS or "status" in body and body["status"] not in STATUSES:
+        raise ApiError(400, "Neznámý tarif nebo stav.")
+    for key, kind in (("gates", dict), ("entitlements", dict), ("channel", str)):
+        if key in body and not isinstance(body[key], kind):
+            raise ApiError(400, f"Neplatné pole „{key}“.")
+    account.update({key: body[key] for key in ("tier", "status", "gates", "entitlements", "channel") if key in body})
+    if "expires_at" in body:
+        account["expires_at"] = iso(body["expires_at"])
+    return {**me_of(account), "gates": account["gates"], "entitlements": account["entitlements"],
+            "channel": account["channel"]}
+
+
+# ---- HTTP ----
+class Handler(BaseHTTPRequestHandler):
+    server_version = "LorrinoBackendStandIn/1"
+
+    def do_GET(self):
+        try:
+            status, payload = self.respond()
+        except ApiError as error:
+            status, payload = error.status, {"error": error.text}
+        except Exception as error:
+            traceback.print_exc()
+            status, payload = 500, {"error": f"Chyba serveru: {error}"}
+        if isinstance(payload, Stream):
+            self.stream(payload)
+        else:
+            self.send_json(status, payload)
+
+    do_POST = do_PATCH = do_PUT = do_DELETE = do_GET
+
+    def respond(self):
+        url = urlsplit(self.path)
+        body = self.read_body()
+        known_path = False
+        for method, pattern, handler, auth in ROUTES:
+            match = pattern.fullmatch(url.path)
+            if not match:
+                continue
+            known_path = True
+            if method != self.command:
+                continue
+            req = Request(self, match.groups(), parse_qs(url.query), body)
+            with STATE:
+                if auth:
+                    self.sign_in(req)
+                result = handler(req)
+            return result if isinstance(result, tuple) else (200, result)
+        raise ApiError(405 if known_path else 404, "Metoda není povolena." if known_path else "Neznámá adresa.")
+
+    def read_body(self):
+        if "chunked" in (self.headers.get("Transfer-Encoding") or "").lower():
+            raw = b""
+            while size := int(self.rfile.readline().split(b";")[0].strip() or b"0", 16):
+                raw += self.rfile.read(size)
+                self.rfile.readline()
+                if len(raw) > MAX_BODY:
+                    raise ApiError(413, "Požadavek je příliš velký.")
+            while self.rfile.readline().strip():
+                pass
+        else:
+            length = int(self.headers.get("Content-Length") or 0)
+            if length > MAX_BODY:
+                raise ApiError(413, "Požadavek je příliš velký.")
+            raw = self.rfile.read(length) if length else b""
+        if not raw.strip():
+            return {}
+        try:
+            body = json.loads(raw)
+        except ValueError:
+            raise ApiError(400, "Neplatný JSON.")
+        if not isinstance(body, dict):
+            raise ApiError(400, "Tělo požadavku musí být objekt JSON.")
+        return body
+
+    def sign_in(self, req):
+        scheme, _, token = (self.headers.get("Authorization") or "").partition(" ")
+        email = TOKENS.get(token.strip()) if scheme.lower() == "bearer" else None
+        if email is None:
+            raise ApiError(401, "Přihlášení vypršelo. Přihlas se znovu.")
+        req.token, req.account = token.strip(), ACCOUNTS[email]
+
+    def send_json(self, status, payload):
+        data = b"" if payload is None else json.dumps(payload, ensure_ascii=False).encode("utf-8")
+        self.send_response(status)
+        if payload is not None:
+            self.send_header("Content-Type", "application/json; charset=utf-8")
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    def stream(self, payload):
+        self.send_response(200)
+        self.send_header("Content-Type", "text/event-stream; charset=utf-8")
+        self.send_header("Cache-Control", "no-cache")
+        self.end_headers()
+        for event in payload.events:
+            self.wfile.write(("data: " + json.dumps(event, ensure_ascii=False) + "\n\n").encode("utf-8"))
+            self.wfile.flush()
+        self.wfile.write(b"data: [DONE]\n\n")
+
+    def log_message(self, format, *args):
+        pass
+
+
+def main():
+    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1]) if len(sys.argv) > 1 else 0), Handler)
+    server.daemon_threads = True
+    print(server.server_address[1], flush=True)
+    try:
+        server.serve_forever()
+    except KeyboardInterrupt:
+        pass
+
+
+if __name__ == "__main__":
+    main()
