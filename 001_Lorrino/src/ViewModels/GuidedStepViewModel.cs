@@ -39,8 +39,21 @@ public sealed class GuidedStepViewModel : ObservableObject
             Raise(nameof(CanSkip));
             Raise(nameof(BgColor));
             Raise(nameof(FgColor));
+            Raise(nameof(Icon));
+            Raise(nameof(Label));
         }
     }
+
+    public string Icon => State switch
+    {
+        StepState.Done => "✓",
+        StepState.Current => "▶",
+        _ => Number.ToString()
+    };
+
+    public string Phase => $"Krok {Number}";
+
+    public string Label => StatusText;
 
     public string StatusText => State switch
     {
