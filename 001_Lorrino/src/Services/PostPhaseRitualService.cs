@@ -223,7 +223,7 @@ public sealed partial class PostPhaseRitualService
         var output = new StringBuilder();
         async Task<(int ExitCode, string Output)> Git(string args)
         {
-            var run = await RunProcessAsync("git", args, root, ct);
+            var run = await RunProcessAsync(ProcessLauncher.Create("git", args, root), ct);
             if (run.Output.Length > 0) output.AppendLine(run.Output);
             return run;
         }
@@ -240,7 +240,7 @@ public sealed partial class PostPhaseRitualService
         if ((await Git("diff --cached --quiet")).ExitCode == 1)
         {
             var message = $"docs(phase-{phaseNumber:00}): post-phase ritual — {phaseName}";
-            var commit = await Git("commit -m " + CommandLine.QuoteArgument(message));
+            var commit = await Git("commit -m " + CommandLine.QuoteWindows(message));
             if (commit.ExitCode != 0)
             {
                 result.Output = output.ToString().TrimEnd();
@@ -250,7 +250,7 @@ public sealed partial class PostPhaseRitualService
             }
         }
 
-        var remotes = (await RunProcessAsync("git", "remote", root, ct)).Output
+        var remotes = (await RunProcessAsync(ProcessLauncher.Create("git", "remote", root), ct)).Output
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var offline = step.SkipWhen.Contains(OfflineBranch, StringComparison.Ordinal);
         if (remotes.Length == 0)
@@ -305,7 +305,16 @@ public sealed partial class PostPhaseRitualService
         if (info.Key == "claude") args = " -p" + args;
         Log($"[ritual] {info.Executable} {prompt}");
 
-        var (exit, output) = await RunProcessAsync(info.Executable, args.TrimStart(), root, ct);
+        // BuildAgentArgs quotes for a shell (single quotes outside Windows), so there the line runs through sh.
+        var psi = OperatingSystem.IsWindows()
+            ? ProcessLauncher.Create(info.Executable, args.TrimStart(), root)
+            : ProcessLauncher.Create("/bin/sh", "", root);
+        if (!OperatingSystem.IsWindows())
+        {
+            psi.ArgumentList.Add("-c");
+            psi.ArgumentList.Add(CommandLine.QuotePosix(ProcessLauncher.ResolveExecutable(info.Executable)) + args);
+        }
+        var (exit, output) = await RunProcessAsync(psi, ct);
         result.Output = output;
         if (exit == 0) { result.Status = StepStatus.Success; return; }
         result.Error = $"Agent skončil s kódem {exit}";
@@ -313,9 +322,8 @@ public sealed partial class PostPhaseRitualService
     }
 
     /// <summary>Runs a program with closed input, streaming its output lines; a cancellation kills its tree.</summary>
-    private async Task<(int ExitCode, string Output)> RunProcessAsync(string file, string args, string workDir, CancellationToken ct)
+    private async Task<(int ExitCode, string Output)> RunProcessAsync(ProcessStartInfo psi, CancellationToken ct)
     {
-        var psi = ProcessLauncher.Create(file, args, workDir);
         psi.RedirectStandardInput = true;
         psi.Environment["GIT_TERMINAL_PROMPT"] = "0";
         var output = new StringBuilder();

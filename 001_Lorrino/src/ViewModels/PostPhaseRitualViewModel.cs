@@ -162,6 +162,7 @@ public sealed class PostPhaseRitualViewModel : ObservableObject
 
         // These computed properties depend on Steps and the flags and raise no notifications of
         // their own.
+        Raise(nameof(PhaseLabel));
         Raise(nameof(ProgressText));
         Raise(nameof(HasPhase));
         Raise(nameof(HasNoPhase));

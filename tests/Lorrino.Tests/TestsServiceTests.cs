@@ -1,0 +1,63 @@
+using Lorrino.Services;
+using Lorrino.Services.Platform;
+
+namespace Lorrino.Tests;
+
+[Collection("PATH")]
+public sealed class TestsServiceTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("lorrino-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    [Fact]
+    public async Task TestCommandIsDetectedAndRunWithPassedAndFailedCounts()
+    {
+        File.WriteAllText(Path.Combine(_root, "package.json"), """{ "name": "demo", "scripts": { "test": "node check.js" } }""");
+        File.WriteAllText(Path.Combine(_root, "check.js"), "console.log('Passed: 3'); console.log('Failed: 1'); process.exit(1);");
+        var tests = new TestsService();
+        var streamed = new List<string>();
+
+        Assert.Equal("npm test", tests.DetectTestCommand(_root));
+        var result = await tests.RunTestsAsync(_root, line => { lock (streamed) streamed.Add(line); });
+
+        Assert.Equal((3, 1, 4, false), (result.Passed, result.Failed, result.Total, result.Success));
+        Assert.Contains("Passed: 3", streamed);
+        Assert.EndsWith("s", result.Duration);
+    }
+
+    [Fact]
+    public void WithoutAKnownProjectFileNoTestCommandIsFound()
+    {
+        File.WriteAllText(Path.Combine(_root, "package.json"), """{ "name": "demo" }""");
+        Assert.Equal("", new TestsService().DetectTestCommand(_root));
+        File.WriteAllText(Path.Combine(_root, "go.mod"), "module demo\n");
+        Assert.Equal("go test ./...", new TestsService().DetectTestCommand(_root));
+    }
+
+    [Fact]
+    public async Task CiListShowsTheRunsGhReports()
+    {
+        // A gh of this test only: it answers `gh run list` with two runs, as GitHub would.
+        var bin = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName;
+        var gh = Path.Combine(bin, "gh");
+        File.WriteAllText(gh, """
+            #!/bin/sh
+            [ "$1 $2" = "run list" ] || exit 1
+            echo '[{"name":"CI","status":"completed","conclusion":"failure","headBranch":"main","headSha":"0123456789abcdef0123456789abcdef01234567","url":"https://github.com/o/r/actions/runs/1","createdAt":"2026-01-02T03:04:05Z"},{"name":"Deploy","status":"in_progress","conclusion":"","headBranch":"dev","headSha":"89abcdef","url":"https://github.com/o/r/actions/runs/2","createdAt":"2026-01-03T00:00:00Z"}]'
+            """.Replace("\r", ""));
+        File.SetUnixFileMode(gh, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var repo = Directory.CreateDirectory(Path.Combine(_root, "repo")).FullName;
+        var tests = new TestsService();
+        using var path = new PathPrepend(bin);
+
+        Assert.Empty(await tests.GetCiRunsAsync(repo));
+        Assert.Equal(0, ProcessLauncher.Run("git", "init -q", repo, 10_000).ExitCode);
+        var runs = await tests.GetCiRunsAsync(repo);
+
+        Assert.Equal(new[] { ("CI", "failure", "main", "0123456"), ("Deploy", "in_progress", "dev", "89abcde") },
+            runs.Select(r => (r.Name, r.Status, r.Branch, r.Sha)));
+        Assert.Equal("https://github.com/o/r/actions/runs/1", runs[0].Url);
+        Assert.Equal("2026-01-02T03:04:05Z", runs[0].AgoText);
+    }
+}
