@@ -1,5 +1,4 @@
 using Lorrino.Services;
-using Lorrino.Services.Platform;
 using static Lorrino.Services.PostPhaseRitualService;
 
 namespace Lorrino.Tests;
@@ -10,19 +9,12 @@ public sealed class PostPhaseRitualTests : IDisposable
 {
     private static readonly AgentLaunchInfo Claude = new("claude", "claude", "QuotedArg", null);
     private readonly string _temp = Directory.CreateTempSubdirectory("lorrino-ritual-").FullName;
-    private readonly PathPrepend _path = new(Path.Combine(PathPrepend.RepoRoot, "stubs", "bin"));
+    private readonly StandInEnvironment _path = new();
 
     public void Dispose()
     {
         _path.Dispose();
         Directory.Delete(_temp, recursive: true);
-    }
-
-    private static string Git(string dir, string args)
-    {
-        var (stdout, stderr, exit) = ProcessLauncher.Run("git", args, dir, 20_000);
-        Assert.True(exit == 0, $"git {args}: {stderr}");
-        return stdout;
     }
 
     /// <summary>A project after phase 1 (summary, STATE.md, MemPalace enabled), optionally with a bare origin.</summary>
@@ -35,13 +27,11 @@ public sealed class PostPhaseRitualTests : IDisposable
         File.WriteAllText(Path.Combine(root, ".planning", "config.json"), config);
         File.WriteAllText(Path.Combine(phase, "01-01-PLAN.md"), "# Plan\n");
         if (summary) File.WriteAllText(Path.Combine(phase, "01-01-SUMMARY.md"), "# Summary\n");
-        Git(_temp, "init -q -b main project");
-        Git(root, "config user.email tests@example.invalid");
-        Git(root, "config user.name Lorrino");
+        SampleProject.Git(root, "init", "-q", "-b", "main");
         if (origin)
         {
-            Git(_temp, "init -q --bare origin.git");
-            Git(root, "remote add origin " + Path.Combine(_temp, "origin.git"));
+            SampleProject.Git(_temp, "init", "-q", "--bare", "origin.git");
+            SampleProject.Git(root, "remote", "add", "origin", Path.Combine(_temp, "origin.git"));
         }
         return root;
     }
@@ -72,7 +62,7 @@ public sealed class PostPhaseRitualTests : IDisposable
         Assert.False(state.IsBlocked, string.Join("\n", output));
         Assert.All(state.Results, r => Assert.Equal(StepStatus.Success, r.Status));
         Assert.Equal(new[] { 0, 1, 2, 3 }, seen.Where(x => x.Status == StepStatus.Running).Select(x => x.Index));
-        Assert.Contains("post-phase ritual — Setup", Git(Path.Combine(_temp, "origin.git"), "log --format=%s main"));
+        Assert.Contains("post-phase ritual — Setup", SampleProject.Git(Path.Combine(_temp, "origin.git"), "log", "--format=%s", "main"));
         Assert.Contains(output, l => l.StartsWith("echo: /gsd-extract-learnings 1"));
         Assert.Contains(output, l => l.StartsWith("echo: /gsd-mempalace-capture .planning/phases/01-setup/01-01-SUMMARY.md"));
         Assert.Contains("Post-phase ritual — Phase 01: hotovo", File.ReadAllText(Path.Combine(root, ".planning", "STATE.md")));
@@ -87,7 +77,7 @@ public sealed class PostPhaseRitualTests : IDisposable
 
         Assert.Equal(StepStatus.Skipped, state.Results[1].Status);
         Assert.Equal(OfflineBranch, state.Results[1].SkipReason);
-        Assert.Contains("post-phase ritual", Git(root, "log --format=%s"));
+        Assert.Contains("post-phase ritual", SampleProject.Git(root, "log", "--format=%s"));
         Assert.False(state.IsBlocked);
         Assert.Equal(StepStatus.Success, state.Results[3].Status);
     }
@@ -104,7 +94,7 @@ public sealed class PostPhaseRitualTests : IDisposable
         Assert.Equal(StepStatus.Failed, state.Results[0].Status);
         Assert.Contains("PHASE-01-SUMMARY.md", state.Results[0].Error);
         Assert.All(state.Results.Skip(1), r => Assert.Equal(StepStatus.Pending, r.Status));
-        Assert.Equal("", Git(root, "log --all --format=%s").Trim());
+        Assert.Equal("", SampleProject.Git(root, "log", "--all", "--format=%s").Trim());
         Assert.Contains("Post-phase ritual — Phase 01: BLOCKED", File.ReadAllText(Path.Combine(root, ".planning", "STATE.md")));
     }
 
@@ -122,10 +112,9 @@ public sealed class PostPhaseRitualTests : IDisposable
     public async Task FailingOrMissingAgentBlocksTheRitual()
     {
         var root = Project();
-        Environment.SetEnvironmentVariable("FAKE_EXIT", "1");
         RitualState failing;
-        try { failing = (await Run(root)).State; }
-        finally { Environment.SetEnvironmentVariable("FAKE_EXIT", null); }
+        using (new StandInEnvironment(null, ("FAKE_EXIT", "1")))
+            failing = (await Run(root)).State;
         Assert.True(failing.IsBlocked);
         Assert.Equal(StepStatus.Failed, failing.Results[2].Status);
         Assert.Equal(StepStatus.Pending, failing.Results[3].Status);
@@ -153,31 +142,5 @@ public sealed class PostPhaseRitualTests : IDisposable
         Assert.Equal(new[] { "Verify", "Learnings" }, config.Steps.Select(s => s.Name));
         Assert.Equal((true, "x"), (config.Steps[0].Required, config.Steps[0].SkipWhen));
         Assert.False(config.Steps[1].Required);
-    }
-}
-
-/// <summary>Puts folders first on PATH for the programs the app starts; Dispose restores it.</summary>
-internal sealed class PathPrepend : IDisposable
-{
-    public static readonly string RepoRoot = FindRepoRoot();
-    private readonly string? _saved = Environment.GetEnvironmentVariable("PATH");
-
-    public PathPrepend(params string[] dirs)
-    {
-        Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator, dirs.Append(_saved)));
-        ProcessLauncher.RefreshSearchDirs();
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("PATH", _saved);
-        ProcessLauncher.RefreshSearchDirs();
-    }
-
-    private static string FindRepoRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Lorrino.sln"))) dir = dir.Parent!;
-        return dir.FullName;
     }
 }

@@ -1,5 +1,4 @@
 using Lorrino.Services;
-using Lorrino.Services.Platform;
 
 namespace Lorrino.Tests;
 
@@ -38,21 +37,19 @@ public sealed class TestsServiceTests : IDisposable
     [Fact]
     public async Task CiListShowsTheRunsGhReports()
     {
-        // A gh of this test only: it answers `gh run list` with two runs, as GitHub would.
-        var bin = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName;
-        var gh = Path.Combine(bin, "gh");
-        File.WriteAllText(gh, """
-            #!/bin/sh
-            [ "$1 $2" = "run list" ] || exit 1
-            echo '[{"name":"CI","status":"completed","conclusion":"failure","headBranch":"main","headSha":"0123456789abcdef0123456789abcdef01234567","url":"https://github.com/o/r/actions/runs/1","createdAt":"2026-01-02T03:04:05Z"},{"name":"Deploy","status":"in_progress","conclusion":"","headBranch":"dev","headSha":"89abcdef","url":"https://github.com/o/r/actions/runs/2","createdAt":"2026-01-03T00:00:00Z"}]'
-            """.Replace("\r", ""));
-        File.SetUnixFileMode(gh, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var store = Path.Combine(_root, "gh");
+        Directory.CreateDirectory(Path.Combine(store, "o", "r"));
+        File.WriteAllText(Path.Combine(store, "o", "r", "runs.json"), """
+            [{"name":"CI","status":"completed","conclusion":"failure","headBranch":"main","headSha":"0123456789abcdef0123456789abcdef01234567","url":"https://github.com/o/r/actions/runs/1","createdAt":"2026-01-02T03:04:05Z"},
+             {"name":"Deploy","status":"in_progress","conclusion":null,"headBranch":"dev","headSha":"89abcdef","url":"https://github.com/o/r/actions/runs/2","createdAt":"2026-01-03T00:00:00Z"}]
+            """);
         var repo = Directory.CreateDirectory(Path.Combine(_root, "repo")).FullName;
         var tests = new TestsService();
-        using var path = new PathPrepend(bin);
+        using var env = new StandInEnvironment(null, ("GH_STANDIN_DIR", store));
 
         Assert.Empty(await tests.GetCiRunsAsync(repo));
-        Assert.Equal(0, ProcessLauncher.Run("git", "init -q", repo, 10_000).ExitCode);
+        SampleProject.Git(repo, "init", "-q");
+        SampleProject.Git(repo, "remote", "add", "origin", "https://github.com/o/r.git");
         var runs = await tests.GetCiRunsAsync(repo);
 
         Assert.Equal(new[] { ("CI", "failure", "main", "0123456"), ("Deploy", "in_progress", "dev", "89abcde") },
