@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -223,7 +222,7 @@ public sealed partial class PostPhaseRitualService
         var output = new StringBuilder();
         async Task<(int ExitCode, string Output)> Git(string args)
         {
-            var run = await RunProcessAsync(ProcessLauncher.Create("git", args, root), ct);
+            var run = await RunProcessAsync("git", args, root, ct);
             if (run.Output.Length > 0) output.AppendLine(run.Output);
             return run;
         }
@@ -250,7 +249,7 @@ public sealed partial class PostPhaseRitualService
             }
         }
 
-        var remotes = (await RunProcessAsync(ProcessLauncher.Create("git", "remote", root), ct)).Output
+        var remotes = (await RunProcessAsync("git", "remote", root, ct)).Output
             .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         var offline = step.SkipWhen.Contains(OfflineBranch, StringComparison.Ordinal);
         if (remotes.Length == 0)
@@ -301,54 +300,27 @@ public sealed partial class PostPhaseRitualService
         var prompt = $"/{step.Skill} {argument}";
         var args = ClaudeLauncherService.BuildAgentArgs(info, root, prompt, agent.Model);
         // Claude Code without -p opens its interactive screen and never ends; -p answers the one prompt and exits.
-        // Every agent also gets an already closed input.
         if (info.Key == "claude") args = " -p" + args;
         Log($"[ritual] {info.Executable} {prompt}");
 
-        // BuildAgentArgs quotes for a shell (single quotes outside Windows), so there the line runs through sh.
-        var psi = OperatingSystem.IsWindows()
-            ? ProcessLauncher.Create(info.Executable, args.TrimStart(), root)
-            : ProcessLauncher.Create("/bin/sh", "", root);
-        if (!OperatingSystem.IsWindows())
-        {
-            psi.ArgumentList.Add("-c");
-            psi.ArgumentList.Add(CommandLine.QuotePosix(ProcessLauncher.ResolveExecutable(info.Executable)) + args);
-        }
-        var (exit, output) = await RunProcessAsync(psi, ct);
+        // BuildAgentArgs quotes for a shell (single quotes outside Windows), so there the line runs through sh,
+        // with an empty input so that the agent does not wait for more.
+        var (exit, output) = OperatingSystem.IsWindows()
+            ? await RunProcessAsync(info.Executable, args.TrimStart(), root, ct)
+            : await RunProcessAsync("/bin/sh", CliProcess.Join(["-c",
+                CommandLine.QuotePosix(ProcessLauncher.ResolveExecutable(info.Executable)) + args + " </dev/null"]), root, ct);
         result.Output = output;
         if (exit == 0) { result.Status = StepStatus.Success; return; }
         result.Error = $"Agent skončil s kódem {exit}";
         result.Status = StepStatus.Failed;
     }
 
-    /// <summary>Runs a program with closed input, streaming its output lines; a cancellation kills its tree.</summary>
-    private async Task<(int ExitCode, string Output)> RunProcessAsync(ProcessStartInfo psi, CancellationToken ct)
+    /// <summary>Runs a program to its end, streaming its output lines; a cancellation kills its tree.</summary>
+    private async Task<(int ExitCode, string Output)> RunProcessAsync(string file, string args, string workDir, CancellationToken ct)
     {
-        psi.RedirectStandardInput = true;
-        psi.Environment["GIT_TERMINAL_PROMPT"] = "0";
-        var output = new StringBuilder();
-        using var process = new Process { StartInfo = psi };
-        DataReceivedEventHandler onLine = (_, e) =>
-        {
-            if (e.Data == null) return;
-            lock (output) output.AppendLine(e.Data);
-            Log(e.Data);
-        };
-        process.OutputDataReceived += onLine;
-        process.ErrorDataReceived += onLine;
-        process.Start();
-        process.StandardInput.Close();
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        try
-        {
-            await process.WaitForExitAsync(ct);
-        }
-        catch (OperationCanceledException)
-        {
-            try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
-            throw;
-        }
-        lock (output) return (process.ExitCode, output.ToString().TrimEnd());
+        var lines = new List<string>();
+        var (exit, _, _) = await CliProcess.RunAsync(file, args, workDir, line => { lock (lines) lines.Add(line); Log(line); }, ct,
+            env: new Dictionary<string, string> { ["GIT_TERMINAL_PROMPT"] = "0" });
+        lock (lines) return (exit, string.Join("\n", lines));
     }
 }
