@@ -3,4 +3,5 @@
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 export PATH="$root/stubs/bin:$PATH"
-exec dotnet run --project "$root/001_Lorrino/src/Lorrino.csproj" -- "$@"
+. "$root/stubs/cloud/start.sh"
+dotnet run --project "$root/001_Lorrino/src/Lorrino.csproj" -- "$@"
