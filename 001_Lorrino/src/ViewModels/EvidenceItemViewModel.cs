@@ -30,6 +30,13 @@ public sealed class EvidenceItemViewModel : INotifyPropertyChanged
     /// </summary>
     public string Icon => EvidenceService.GetIconForExtension(Extension);
     public string SizeText => EvidenceService.FormatSize(SizeBytes);
+    public string Kind => Extension.TrimStart('.') switch
+    {
+        "png" or "jpg" or "jpeg" or "gif" or "webp" or "bmp" or "svg" => "Screenshot",
+        "log" or "txt" or "json" or "out" or "har" => "Log",
+        "md" => "Rozhodnutí",
+        _ => "Soubor",
+    };
     /// <summary>
     /// 24-hour clock to the minute; seconds are dropped.
     /// </summary>
