@@ -1,8 +1,8 @@
-using Lorrino.Services.Platform;
 using Lorrino.ViewModels;
 
 namespace Lorrino.Tests;
 
+[Collection("PATH")]
 public class PromptsEvalsTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("lorrino-pe-").FullName;
@@ -59,24 +59,13 @@ public class PromptsEvalsTests : IDisposable
     [Fact]
     public void AgentsOverviewMarksInstalledAgentCliAsAvailable()
     {
-        var bin = Directory.CreateDirectory(Path.Combine(_root, "bin")).FullName;
-        File.WriteAllText(Path.Combine(bin, "zcode"), "#!/bin/sh\n");
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
-        ProcessLauncher.RefreshSearchDirs();
-        try
-        {
-            var vm = new AgentsViewModel();
+        using var env = new StandInEnvironment();
+        var vm = new AgentsViewModel();
 
-            Assert.Equal("Dostupný", vm.Agents.Single(a => a.Role == "zcode").StatusText);
-            var available = vm.Agents.Count(a => a.StatusText == "Dostupný");
-            Assert.Equal($"{available} z {vm.Agents.Count} agentů je na PATH.", vm.FlowNote);
-            Assert.Equal(vm.Agents.Count, vm.Nodes.Count);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("PATH", path);
-            ProcessLauncher.RefreshSearchDirs();
-        }
+        Assert.Equal("Dostupný", vm.Agents.Single(a => a.Role == "claude").StatusText);
+        Assert.Equal("Dostupný", vm.Agents.Single(a => a.Role == "pi").StatusText);
+        var available = vm.Agents.Count(a => a.StatusText == "Dostupný");
+        Assert.Equal($"{available} z {vm.Agents.Count} agentů je na PATH.", vm.FlowNote);
+        Assert.Equal(vm.Agents.Count, vm.Nodes.Count);
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Lorrino.Services.Work;
 using Lorrino.ViewModels;
 
@@ -21,15 +20,7 @@ public class WorktreeServiceTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private static void Git(string dir, params string[] args)
-    {
-        var psi = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { "-C", dir, "-c", "user.name=Test", "-c", "user.email=test@example.invalid" }.Concat(args))
-            psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        p.WaitForExit();
-        Assert.True(p.ExitCode == 0, p.StandardError.ReadToEnd());
-    }
+    private static void Git(string dir, params string[] args) => SampleProject.Git(dir, args);
 
     [Fact]
     public async Task AddListAndRemoveWorktreeDirtyOneNeedsForce()
