@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
-using Lorrino.Services;
 using Lorrino.ViewModels;
 using Lorrino.Views;
 
@@ -13,12 +12,17 @@ public partial class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        var themes = new ThemeService();
-        themes.ApplyTheme(themes.LoadPersistedTheme());
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-            desktop.MainWindow = CreateMainWindow();
+        {
+            // The first tab needs the UI dispatcher and the application (its constructor applies the persisted theme).
+            var workspaces = new MainWindowViewModel(new MainViewModel());
+            desktop.MainWindow = CreateMainWindow(workspaces);
+            desktop.ShutdownRequested += (_, _) => workspaces.Shutdown();
+        }
         base.OnFrameworkInitializationCompleted();
     }
 
-    internal static MainWindow CreateMainWindow() => new() { DataContext = new LoginViewModel(new AuthService()) };
+    /// <summary>Until the shell's views are in, the window shows the first tab's sign-in screen.</summary>
+    internal static MainWindow CreateMainWindow(MainWindowViewModel? workspaces = null) =>
+        new() { DataContext = (workspaces ?? new MainWindowViewModel(new MainViewModel())).SelectedWorkspace.LoginVm };
 }

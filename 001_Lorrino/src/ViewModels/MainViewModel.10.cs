@@ -71,10 +71,5 @@ public sealed partial class MainViewModel : ObservableObject
         Gsd
     }
 
-    /// <summary>
-    /// Which two-factor flow a dialog is in: enrolling, disabling, or verifying a code.
-    /// </summary>
-    public enum TwoFactorMode { Enroll, Disable, Verify }
-
     public partial record AgentListItem;
 }

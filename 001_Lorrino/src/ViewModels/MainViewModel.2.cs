@@ -537,6 +537,11 @@ public sealed partial class MainViewModel : ObservableObject
             Raise(nameof(LicenseTierDisplay));
             Raise(nameof(LicenseExpiryDisplay));
             Raise(nameof(CanManageBilling));
+            Raise(nameof(LicenseStatusDisplay));
+            Raise(nameof(LockedAsText));
+            Raise(nameof(CanManageWorkspaces));
+            Raise(nameof(HermesLicenseDisplay));
+            Raise(nameof(MyPlanSummary));
         }
     }
 
@@ -633,6 +638,7 @@ public sealed partial class MainViewModel : ObservableObject
         RefreshUpdateChannelAsync();
 
         RefreshFeatureGatesAsync();
+        RefreshGlobalFeaturesAsync();
         RefreshEntitlementsAsync();
         ReportDeviceAsync();
         RegisterMachineAsync();

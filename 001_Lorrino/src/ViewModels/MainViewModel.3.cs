@@ -16,13 +16,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Markdown.Avalonia;
 using Lorrino.Services;
 using Lorrino.Services.Platform;
-using Lorrino.Services.Workflow;
-using Lorrino.Services.Browser;
-using Lorrino.Services.Analysis;
 using Avalonia.Input.Platform;
-using WfApprovalStatus = Lorrino.Services.Workflow.ApprovalResponse.Status;
-using WfGateResult = Lorrino.Services.Workflow.SupervisorMMApi.GateResult;
-using AnalysisDriver = Lorrino.Services.Analysis.AnalysisDriver;
 
 namespace Lorrino.ViewModels;
 
@@ -223,10 +217,10 @@ public sealed partial class MainViewModel : ObservableObject
                 // A missing or zero price keeps the text already shown for that period, so a
                 // partial reply updates only the periods it carries.
                 AccountPrices = new AccountPricesInfo(
-                    prices.GetValueOrDefault("monthly") > 0 ? FormatPrice(prices["monthly"]) : AccountPrices.MonthlyText,
-                    prices.GetValueOrDefault("halfyear") > 0 ? FormatPrice(prices["halfyear"]) : AccountPrices.SixMonthlyText,
-                    prices.GetValueOrDefault("yearly") > 0 ? FormatPrice(prices["yearly"]) : AccountPrices.YearlyText,
-                    prices.GetValueOrDefault("fulltime") > 0 ? FormatPrice(prices["fulltime"]) : AccountPrices.FulltimeText);
+                    prices.GetValueOrDefault("monthly") > 0 ? FormatCataloguePrice(prices["monthly"]) : AccountPrices.MonthlyText,
+                    prices.GetValueOrDefault("halfyear") > 0 ? FormatCataloguePrice(prices["halfyear"]) : AccountPrices.SixMonthlyText,
+                    prices.GetValueOrDefault("yearly") > 0 ? FormatCataloguePrice(prices["yearly"]) : AccountPrices.YearlyText,
+                    prices.GetValueOrDefault("fulltime") > 0 ? FormatCataloguePrice(prices["fulltime"]) : AccountPrices.FulltimeText);
             });
         }
         catch

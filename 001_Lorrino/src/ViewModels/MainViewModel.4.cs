@@ -120,9 +120,9 @@ public sealed partial class MainViewModel : ObservableObject
     /// The help texts are looked up from CurrentView on every read. Bindings see a new view's help
     /// only when change notifications are raised for these three properties.
     /// </summary>
-    public string HelpTitle => Lorrino.Guides.HelpContent.For(CurrentView).Title;
-    public string HelpAnalogy => Lorrino.Guides.HelpContent.For(CurrentView).Analogy;
-    public IReadOnlyList<string> HelpSteps => Lorrino.Guides.HelpContent.For(CurrentView).Steps;
+    public string HelpTitle => HelpContent.For(CurrentView).Title;
+    public string HelpAnalogy => HelpContent.For(CurrentView).Analogy;
+    public IReadOnlyList<string> HelpSteps => HelpContent.For(CurrentView).Steps;
 
     public ICommand ConvertToGsd { get; }
     public ICommand InitGit { get; }

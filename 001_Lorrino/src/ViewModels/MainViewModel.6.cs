@@ -9,12 +9,10 @@ using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Markdig;
-using Lorrino.Infrastructure;
+using Lorrino.Dialogs;
 using Lorrino.Models;
 using Lorrino.Services;
 using Lorrino.Services.Platform;
-using Lorrino.Services.Update;
-using Lorrino.Services.Wizard;
 using Lorrino.Services.Work;
 using RelayCommand = Lorrino.ViewModels.RelayCommand;
 
@@ -414,7 +412,7 @@ public sealed partial class MainViewModel : ObservableObject
             // A launch that throws is still closed as a local run with exit code -1, so the run
             // started by BeginLocalRun does not stay open; the stopwatch, timer and watcher are
             // undone in the same way.
-            FinishLocalRun(success: true, exitCode: -1, stopped: false);
+            FinishLocalRun(runner: true, code: -1, stopped: false);
             _runnerStopwatch.Stop();
             _runnerTimer.Stop();
             _runner.StopWatching();
@@ -428,7 +426,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         // FinishLocalRun reads _runnerStopRequested before it is cleared, so a run stopped by the
         // user is recorded as stopped rather than as a normal exit.
-        FinishLocalRun(success: true, exitCode: exitCode, stopped: _runnerStopRequested);
+        FinishLocalRun(runner: true, code: exitCode, stopped: _runnerStopRequested);
         var wasStopRequested = _runnerStopRequested;
         _runnerStopRequested = false;
         _runnerStopwatch.Stop();
@@ -705,7 +703,7 @@ public sealed partial class MainViewModel : ObservableObject
         SmartSubText = det.SubText;
         SmartPrimaryLabel = det.PrimaryLabel;
         // The card is hidden only for the no-path state; every other detected state shows it.
-        SmartVisible = det.State != ProjectStateDetector.State.NoPath;
+        SmartVisible = det.State != ProjectStateDetector.Kind.Invalid;
 
         CurrentView = ViewKind.Home;
     }

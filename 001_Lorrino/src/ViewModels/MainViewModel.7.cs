@@ -8,10 +8,9 @@ using System.Windows.Input;
 using AvaloniaApplication = Avalonia.Application;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Lorrino.Commands;
+using Lorrino.Dialogs;
 using Lorrino.Models;
 using Lorrino.Services;
-using Lorrino.Updates;
 using Markdig;
 
 namespace Lorrino.ViewModels

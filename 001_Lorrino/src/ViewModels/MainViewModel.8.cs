@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Avalonia.Threading;
+using Lorrino.Dialogs;
 using Lorrino.Models;
 using Lorrino.Services;
 using Lorrino.Services.Platform;

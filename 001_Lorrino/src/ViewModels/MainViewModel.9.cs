@@ -1,5 +1,6 @@
 using System.Windows.Input;
 using Avalonia.Threading;
+using Lorrino.Models;
 using Lorrino.Services;
 using Lorrino.Views;
 using System.IO;
@@ -37,47 +38,8 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly DispatcherTimer _checkpointTimer;
     private string _recoveryStatus = "";
 
-    public int SelectedSettingsTabIndex { get; set; }
-    public ViewKind CurrentView { get; set; } = ViewKind.Home;
-    public IReadOnlyCollection<string> EntitledFeatureLabels { get; }
-
     public sealed record PlanRow(string Feature, string Free, string Premium, string Fulltime);
     public sealed record AccountPricesInfo(string MonthlyText, string SixMonthlyText, string YearlyText, string FulltimeText);
-
-    public string StatusMessage { get; set; } = "Ready";
-    public string SelectedProjectPath { get; set; } = "";
-    public RunnerMode SelectedMode { get; set; } = RunnerMode.Auto;
-    public string MilestoneNumber { get; set; } = "";
-
-    public string RunnerStatus { get; set; } = "Not started";
-
-    public string UnlockPassword { get; set; } = "";
-    public bool IsAuthenticated { get; } = false;
-
-    public string UserName { get; set; }
-    public string UserOrganization { get; set; }
-    public string UserRole { get; set; }
-
-    public string AgentSelectedPreset { get; set; } = "";
-    public string AgentCommand { get; set; } = "";
-    public string AgentArgs { get; set; } = "";
-    public bool AgentIsRunning { get; set; }
-    public string AgentStatus { get; set; } = "Ready";
-    public string AgentContextPath { get; }
-    public string AgentContextText { get; }
-    public bool AgentBypassMode { get; set; }
-    public string AgentSelectedModel { get; set; } = "default";
-    public string AgentKeyFromPreset { get; }
-    public string AgentTerminalTitle { get; }
-
-    public bool ResumeCanLaunch { get; }
-
-    public ICommand LaunchClaudeNewProject { get; }
-    public ICommand StartRunner { get; }
-    public ICommand AgentStart { get; }
-    public ICommand ResumeProject { get; }
-    public ICommand ResumeProjectAtTarget { get; }
-    public ICommand LaunchResume { get; }
 
     public string SelectedAgentLanguage
     {

@@ -15,20 +15,13 @@ public sealed partial class MainViewModel : ObservableObject
     public int SelectedSettingsTabIndex { get => _selectedSettingsTabIndex; set => Set(ref _selectedSettingsTabIndex, value); }
 
     private readonly AuditLogService _audit;
-    private readonly DispatchService _dispatch;
-    private LongHorizonBridgeService _longHorizonBridge;
-    private DispatchService.Assignment _pendingAssignment;
-    private string _pendingAssignmentWorkDir;
+    private LongHorizonBridgeService? _longHorizonBridge;
     private ViewKind _currentView;
     private bool _cliRunning;
     private GsdProject? _currentProject;
     private RunnerMode _selectedMode;
     private int _progressPercent;
     private Avalonia.Media.Imaging.Bitmap? _screenshotImage;
-
-    private readonly MainViewModelOptions _runtimeOptions;
-    private readonly ILaunchDiagnostics _launchDiagnostics;
-    private readonly RunRecoveryService _recovery;
 
     public ViewKind CurrentView
     {
@@ -667,12 +660,7 @@ public sealed partial class MainViewModel : ObservableObject
     private int _guidedProgressPercent;
     private bool _shipDraft;
 
-    private bool _isLocked;
-    private bool _unlockBusy;
-
     // 2FA enroll/disable dialog
-    private TwoFactorMode _twoFactorMode;
-    private bool _twoFactorDialogVisible;
     private string? _pendingTotpSecret;
     private TaskCompletionSource<bool>? _twoFactorPrompt;
 
@@ -715,21 +703,10 @@ public sealed partial class MainViewModel : ObservableObject
     private bool _agentStopWasRequested;
 
     private bool _gsdEcosystemBusy;
-    private bool _agentStartQueued;
 
-    private bool _agentAdvancedExpanded;
-
-    private RecoverableRun? _activeAgentRun;
-    private RecoverableRun? _activeRunnerRun;
-    private RecoverableRun? _preparedRecovery;
-    private bool _shuttingDown;
 
     private TaskCompletionSource<int>? _agentExitCompletion;
     private TaskCompletionSource<int>? _runnerExitCompletion;
-
-    private bool _agentIsChecking;
-
-    private bool _runnerIsChecking;
 
     private bool _runnerStopRequested;
 }
