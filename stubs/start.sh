@@ -3,6 +3,7 @@
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 export PATH="$root/stubs/bin:$PATH"
+export PYTHONPATH="$root/stubs/python${PYTHONPATH:+:$PYTHONPATH}"
 . "$root/stubs/cloud/start.sh"
 
 # The product's web backend: stubs/backend/server.py on a free loopback port; the EXIT trap of stubs/cloud/start.sh

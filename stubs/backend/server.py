@@ -1,11 +1,12 @@
 #!/usr/bin/env python3
 """Stand-in for the product's web backend (the service at LORRINO_BACKEND_URL): sign-in, account, licence tier,
-billing, devices, runners, support tickets and the remote Hermes chat. Standard library only, all data in memory.
+billing, devices, runners, run dispatch, support tickets and the remote Hermes chat. Standard library only, all data in memory.
 
     python3 stubs/backend/server.py PORT      (PORT 0 = any free port)
 
 It listens on 127.0.0.1 and prints the port it bound as the first line on stdout. Every account is free tier and
-billing answers unpaid (402). POST /v1/test/account is a test-only call (README): the program never makes it.
+billing answers unpaid (402). POST /v1/test/account, POST /v1/test/assignment and GET /v1/test/runs/{id} are test-only
+calls (README): the program never makes them.
 """
 import hashlib
 import hmac
@@ -14,6 +15,7 @@ import re
 import secrets
 import sys
 import threading
+import time
 import traceback
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -138,7 +140,7 @@ def register(req):
         "name": "", "organization": "", "role": "",
         "tier": "free", "status": "active", "expires_at": None,
         "gates": {}, "entitlements": {}, "channel": "release",
-        "devices": {}, "runners": {}, "incidents": [], "hermes_sessions": {},
+        "devices": {}, "runners": {}, "runs": {}, "incidents": [], "hermes_sessions": {},
     }
     return 201, issue_token(email)
 
@@ -284,6 +286,7 @@ def register_runner(req):
                                 "Odeber jiný, nebo přejdi na vyšší plán.")
         runner = {"id": next(_ids), "machine_key": machine_key}
         runners[runner["id"]] = runner
+    work_of(runner["id"])["seen"] = time.monotonic()
     runner.update(name=text_field(req.body, "name") or machine_key, os=text_field(req.body, "os"),
                   version=text_field(req.body, "app_version"), status="online", last_seen_at=now())
     return public_runner(runner)
@@ -295,6 +298,7 @@ def public_runner(runner):
 
 @route("GET", "/v1/runners")
 def list_runners(req):
+    sweep(req.account)
     return [public_runner(r) for r in req.account["runners"].values()]
 
 
@@ -306,6 +310,229 @@ def delete_runner(req):
 
 
 # ---- Run dispatch (notes/2-agent.md §3.2) ----
+RUN_STATUSES = ("starting", "running", "waiting_approval", "stopping", "completed", "incomplete", "blocked", "failed",
+                "cancelled")
+ENDED = ("completed", "incomplete", "blocked", "failed", "cancelled", "orphaned")
+COMMAND_KINDS = ("stop", "abort", "instructions")
+OUTCOMES = ("applied", "rejected", "failed")
+ORPHAN_AFTER = 60   # seconds without an open work poll after which a runner is offline and its active runs orphaned
+REOFFER_AFTER = 3   # seconds after which an assignment nobody claimed is offered again
+WORK = {}           # runner id -> {"commands": queued for it, "polls": open work polls, "seen": monotonic time}
+
+
+def work_of(runner_id):
+    return WORK.setdefault(runner_id, {"commands": [], "polls": 0, "seen": time.monotonic()})
+
+
+def optional_text(body, name):
+    return "" if body.get(name) is None else text_field(body, name)
+
+
+def whole_number(body, name, default=0):
+    value = body.get(name, default)
+    if isinstance(value, bool) or not isinstance(value, int):
+        raise ApiError(400, f"Pole „{name}“ musí být celé číslo.")
+    return value
+
+
+def changed(run):
+    run["revision"] += 1
+    STATE.notify_all()
+
+
+def set_status(run, status, rounds=0, error=""):
+    run["status"] = status
+    run["rounds_run"] = max(run["rounds_run"], rounds)
+    run["log"].append("status:" + status)
+    if status != "starting" and run["started_at"] is None:
+        run["started_at"] = now()
+    if status in ENDED:
+        run["ended_at"] = run["ended_at"] or now()
+        run["abort_reason"] = error or run["abort_reason"]
+    else:
+        run["ended_at"] = None
+    changed(run)
+
+
+def sweep(account):
+    """A runner whose work polls stopped goes offline; the active runs of a runner that is offline or removed are orphaned."""
+    for runner in account["runners"].values():
+        work = work_of(runner["id"])
+        if work["polls"] == 0 and time.monotonic() - work["seen"] > ORPHAN_AFTER:
+            runner["status"] = "offline"
+    for run in account["runs"].values():
+        runner = account["runners"].get(run["runner_id"])
+        if run["status"] not in ENDED and run["runner_id"] is not None and (runner is None or runner["status"] == "offline"):
+            set_status(run, "orphaned", error="Stroj přestal odpovídat.")
+
+
+def public_run(account, run):
+    runner = account["runners"].get(run["runner_id"])
+    fields = ("id", "revision", "runner_id", "workdir", "task", "agent", "model", "max_rounds", "rounds_run", "status",
+              "created_at", "started_at", "ended_at", "abort_reason")
+    return {**{key: run[key] for key in fields}, "active": run["status"] not in ENDED,
+            "runner_name": runner["name"] if runner else None}
+
+
+def find_run(req):
+    run = req.account["runs"].get(req.params[0])
+    if run is None:
+        raise ApiError(404, "Běh nenalezen.")
+    return run
+
+
+def new_run(req, claimed):
+    body, account = req.body, req.account
+    agent = text_field(body, "agent")
+    if not agent:
+        raise ApiError(400, "Chybí agent.")
+    runner_id = body.get("runner_id")
+    if runner_id is not None:
+        runner_id = find(account["runners"], whole_number(body, "runner_id"), "Runner nenalezen.")["id"]
+    limits = PLANS[level(account)]
+    max_rounds = whole_number(body, "max_rounds")
+    if 0 < limits["rounds_per_run"] < max_rounds:
+        raise ApiError(402, f"Tvůj plán dovoluje nejvýš {limits['rounds_per_run']} kol na běh.")
+    sweep(account)
+    active = sum(run["status"] not in ENDED for run in account["runs"].values())
+    if 0 < limits["concurrent_runs"] <= active:
+        raise ApiError(429, f"Tvůj plán dovoluje nejvýš {limits['concurrent_runs']} souběžný(ch) běh(ů). "
+                            "Počkej, až některý skončí, nebo přejdi na vyšší plán.")
+    run = {"id": "r_" + secrets.token_hex(8), "revision": 1, "runner_id": runner_id, "claimed": claimed, "offered": 0.0,
+           "workdir": optional_text(body, "workdir"), "task": optional_text(body, "task"), "agent": agent,
+           "model": optional_text(body, "model") or None, "max_rounds": max_rounds, "rounds_run": 0,
+           "status": "starting", "created_at": now(), "started_at": None, "ended_at": None, "abort_reason": None,
+           "events": {}, "commands": [], "log": []}
+    account["runs"][run["id"]] = run
+    STATE.notify_all()
+    return run
+
+
+@route("POST", "/v1/runs")
+def create_run(req):
+    run = new_run(req, claimed=True)
+    return 201, {"id": run["id"], "revision": run["revision"]}
+
+
+@route("GET", "/v1/runs")
+def list_runs(req):
+    sweep(req.account)
+    try:
+        limit = min(max(int(req.query.get("limit", ["50"])[0]), 1), 200)
+    except ValueError:
+        raise ApiError(400, "Neplatný limit.")
+    only_active = req.query.get("status", [""])[0] == "active"
+    runs = [public_run(req.account, run) for run in reversed(list(req.account["runs"].values()))]
+    return [run for run in runs if run["active"] or not only_active][:limit]
+
+
+@route("GET", r"/v1/runners/(\d+)/work")
+def poll_work(req):
+    runner = find(req.account["runners"], req.params[0], "Runner nenalezen.")
+    try:
+        wait = min(max(float(req.query.get("wait", ["25"])[0]), 0.0), 60.0)
+    except ValueError:
+        raise ApiError(400, "Neplatné čekání.")
+    work = work_of(runner["id"])
+    work["polls"] += 1
+    runner.update(status="online", last_seen_at=now())
+    try:
+        deadline = time.monotonic() + wait
+        while True:
+            moment = time.monotonic()
+            offers = [run for run in req.account["runs"].values()
+                      if run["runner_id"] == runner["id"] and not run["claimed"] and run["status"] == "starting"
+                      and moment - run["offered"] >= REOFFER_AFTER]
+            if offers or work["commands"] or moment >= deadline:
+                break
+            STATE.wait(min(deadline - moment, REOFFER_AFTER))
+        for run in offers:
+            run["offered"] = moment
+        commands, work["commands"] = work["commands"], []
+    finally:
+        work["polls"] -= 1
+        work["seen"] = time.monotonic()
+    return {"assignments": [{key: run[key] for key in ("id", "agent", "model", "task", "max_rounds")} for run in offers],
+            "commands": [{key: command[key] for key in ("id", "run_id", "kind", "payload")} for command in commands]}
+
+
+@route("POST", r"/v1/runs/([\w-]+)/claim")
+def claim_run(req):
+    run = find_run(req)
+    if run["claimed"] or run["runner_id"] != req.body.get("runner_id"):
+        raise ApiError(409, "Běh už převzal jiný stroj.")
+    run["claimed"] = True
+    changed(run)
+    return {"revision": run["revision"]}
+
+
+@route("POST", r"/v1/runs/([\w-]+)/status")
+def report_status(req):
+    run = find_run(req)
+    status = text_field(req.body, "status")
+    if status not in RUN_STATUSES:
+        raise ApiError(400, "Neznámý stav běhu.")
+    set_status(run, status, whole_number(req.body, "rounds_run"), optional_text(req.body, "error"))
+    return {"revision": run["revision"]}
+
+
+@route("POST", r"/v1/runs/([\w-]+)/events")
+def report_events(req):
+    run = find_run(req)
+    events = req.body.get("events")
+    if not isinstance(events, list) or not all(isinstance(e, dict) for e in events):
+        raise ApiError(400, "Chybí seznam událostí.")
+    acked = []
+    for event in events:
+        seq, kind = whole_number(event, "seq", None), text_field(event, "kind")
+        if seq not in run["events"]:
+            run["events"][seq] = {"seq": seq, "kind": kind, "payload": event.get("payload"), "received_at": now()}
+            run["log"].append("event:" + kind)
+        acked.append(seq)
+    return {"acked": acked}
+
+
+@route("POST", r"/v1/runs/([\w-]+)/fail")
+def fail_run(req):
+    run = find_run(req)
+    set_status(run, "failed", error=optional_text(req.body, "reason"))
+    return {"revision": run["revision"]}
+
+
+@route("POST", r"/v1/runs/([\w-]+)/commands")
+def send_command(req):
+    run = find_run(req)
+    kind = text_field(req.body, "kind")
+    if kind not in COMMAND_KINDS:
+        raise ApiError(400, "Neznámý pokyn.")
+    if whole_number(req.body, "revision") != run["revision"]:
+        raise ApiError(409, "Běh se mezitím změnil. Obnov seznam a zkus to znovu.")
+    if run["status"] in ENDED:
+        raise ApiError(409, "Běh už skončil.")
+    if run["runner_id"] not in req.account["runners"]:
+        raise ApiError(409, "Běh nemá stroj, který by pokyn převzal.")
+    payload = req.body.get("payload")
+    command = {"id": "c_" + secrets.token_hex(8), "run_id": run["id"], "kind": kind,
+               "payload": payload if isinstance(payload, dict) else {}, "created_at": now(),
+               "outcome": None, "detail": None}
+    run["commands"].append(command)
+    work_of(run["runner_id"])["commands"].append(command)
+    changed(run)
+    return 202, {"id": command["id"]}
+
+
+@route("POST", r"/v1/runs/([\w-]+)/commands/([\w-]+)/result")
+def command_result(req):
+    run = find_run(req)
+    command = next((c for c in run["commands"] if c["id"] == req.params[1]), None)
+    if command is None:
+        raise ApiError(404, "Pokyn nenalezen.")
+    outcome = text_field(req.body, "outcome")
+    if outcome not in OUTCOMES:
+        raise ApiError(400, "Neznámý výsledek pokynu.")
+    command.update(outcome=outcome, detail=optional_text(req.body, "detail"), resolved_at=now())
+    return {}
+
 
 
 # ---- Support tickets ----
@@ -382,6 +609,21 @@ def test_account(req):
         account["expires_at"] = iso(body["expires_at"])
     return {**me_of(account), "gates": account["gates"], "entitlements": account["entitlements"],
             "channel": account["channel"]}
+
+
+@route("POST", "/v1/test/assignment")
+def test_assignment(req):
+    """What the web dashboard does: a run assigned to one of the account's runners, offered by its work poll."""
+    if req.body.get("runner_id") is None:
+        raise ApiError(400, "Chybí runner.")
+    return 201, public_run(req.account, new_run(req, claimed=False))
+
+
+@route("GET", r"/v1/test/runs/([\w-]+)")
+def test_run(req):
+    run = find_run(req)
+    return {**public_run(req.account, run), "claimed": run["claimed"], "log": run["log"],
+            "events": [run["events"][seq] for seq in sorted(run["events"])], "commands": run["commands"]}
 
 
 # ---- HTTP ----

@@ -171,6 +171,10 @@ public sealed class LongHorizonBridgeService : IDisposable
             {
                 // The run directory can be cleaned while the app is being closed.
             }
+            catch (InvalidOperationException)
+            {
+                // status.json holds a non-string status or failure_reason; the next poll reads it again.
+            }
 
             try
             {
@@ -349,7 +353,7 @@ public sealed class LongHorizonBridgeService : IDisposable
         using var document = JsonDocument.Parse(await File.ReadAllTextAsync(path).ConfigureAwait(false));
         var root = document.RootElement;
         // A non-string "status" value makes GetString throw InvalidOperationException, which the
-        // monitor loop does not catch.
+        // monitor loop catches.
         var status = root.TryGetProperty("status", out var statusElement) ? statusElement.GetString() ?? "" : "";
         status = NormalizeStatus(status);
         // Unknown statuses normalize to an empty string and are never reported.
