@@ -50,7 +50,7 @@ public sealed class DispatchService : IDisposable
         public readonly HttpClient Http = BackendHttp.CreateClient();
         public readonly List<DispatchService> Sessions = [];
         public readonly CancellationTokenSource Stop = new();
-        public string BaseUrl = BackendHttp.Url;
+        public readonly string BaseUrl = BackendHttp.Url;
         public volatile string? Token;
         public long? Id;
         public Task? Poll;
@@ -63,9 +63,7 @@ public sealed class DispatchService : IDisposable
     private RunEventQueue? _queue;
     private bool _disposed;
 
-    public DispatchService() : this(new Machine(), owner: true)
-    {
-    }
+    public DispatchService() : this(new Machine(), owner: true) { }
 
     private DispatchService(Machine machine, bool owner)
     {
