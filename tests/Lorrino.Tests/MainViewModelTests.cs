@@ -1,0 +1,160 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Lorrino.Services;
+using Lorrino.ViewModels;
+
+namespace Lorrino.Tests;
+
+/// <summary>The main view model (one workspace tab) and its tab host, signed in against the backend stand-in.</summary>
+[Collection("backend")]
+public sealed class MainViewModelTests : IDisposable
+{
+    private const string Password = "tajne-heslo-1";
+    private readonly BackendServer _server = new();
+    private readonly string _dir = Directory.CreateTempSubdirectory("lorrino-mvm-").FullName;
+    private readonly List<MainViewModel> _tabs = [];
+
+    public MainViewModelTests() => Environment.SetEnvironmentVariable("LORRINO_BACKEND_URL", _server.Url);
+
+    public void Dispose()
+    {
+        foreach (var tab in _tabs) tab.Shutdown();
+        _server.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    /// <summary>A tab that leaves the machine alone: no theme, tools, stored session or last project.</summary>
+    private MainViewModel NewTab()
+    {
+        var tab = new MainViewModel(new MainViewModelOptions
+        {
+            InitializeEnvironment = false, RestoreAccount = false, RestoreProject = false,
+            AuditDirectory = Path.Combine(_dir, "audit"),
+            Recovery = new RunRecoveryService(Path.Combine(_dir, "recovery")),
+        });
+        _tabs.Add(tab);
+        return tab;
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition() && waited < 10_000; waited += 20)
+            await Task.Delay(20, TestContext.Current.CancellationToken);
+        Assert.True(condition());
+    }
+
+    private static async Task<string> SignUpAsync(MainViewModel tab)
+    {
+        var email = $"jana{Guid.NewGuid():N}@firma.cz";
+        tab.LoginVm.IsRegisterMode = true;
+        tab.LoginVm.Email = email;
+        tab.LoginVm.Password = Password;
+        tab.LoginVm.SubmitCommand.Execute(null);
+        await Until(() => tab.IsAuthenticated);
+        return email;
+    }
+
+    [AvaloniaFact]
+    public async Task SigningInLoadsTheAccountAndSigningOutClearsIt()
+    {
+        var tab = NewTab();
+        var email = await SignUpAsync(tab);
+
+        Assert.Equal("Free", tab.LicenseTierDisplay);
+        Assert.Equal("Aktivní", tab.LicenseStatusDisplay);
+        Assert.Equal(email, tab.LockedAsText);
+        Assert.True(tab.IsPremiumLocked);
+        tab.GoAccount.Execute(null);
+        await Until(() => tab.MyDevices.Count == 1 && tab.MyRunners.Count == 1);
+        Assert.Equal(Environment.MachineName, tab.MyDevices[0].Name);
+        Assert.Equal(MainViewModel.ViewKind.Account, tab.CurrentView);
+
+        tab.LogoutCommand.Execute(null);
+        await Until(() => !tab.IsAuthenticated);
+        Assert.Equal("—", tab.LicenseTierDisplay);
+        Assert.Empty(tab.MyDevices);
+        Assert.Empty(tab.MyRunners);
+        Assert.Equal(MainViewModel.ViewKind.Home, tab.CurrentView);
+        Assert.Null(new AuthService().LoadPersistedToken());
+    }
+
+    [AvaloniaFact]
+    public async Task GatedScreenRedirectsToAccountWithTheReason()
+    {
+        var tab = NewTab();
+        var email = await SignUpAsync(tab);
+        await _server.SetAccountAsync(new { email, gates = new Dictionary<string, string> { ["Runs"] = "premium" } });
+
+        tab.RefreshLicenseCommand.Execute(null);
+        await Until(() => tab.IsScreenLocked(MainViewModel.ViewKind.Runs));
+        tab.GoRuns.Execute(null);
+
+        Assert.Equal(MainViewModel.ViewKind.Account, tab.CurrentView);
+        Assert.Contains("Runs", tab.AccountStatusMessage);
+        tab.GoCloud.Execute(null);
+        Assert.Equal(MainViewModel.ViewKind.Cloud, tab.CurrentView);
+    }
+
+    [AvaloniaFact]
+    public async Task CheckoutOnAFreeAccountShowsTheRefusal()
+    {
+        var tab = NewTab();
+        await SignUpAsync(tab);
+
+        tab.StartCheckoutCommand.Execute("premium_1m");
+        await Until(() => !tab.BillingBusy && tab.HasAccountStatusMessage);
+
+        Assert.Equal("Platby nejsou v testovacím prostředí dostupné.", tab.AccountStatusMessage);
+        Assert.False(tab.CanManageBilling);
+        Assert.False(tab.OpenBillingPortalCommand.CanExecute(null));
+    }
+
+    [AvaloniaFact]
+    public async Task NewWorkspaceSharesTheAccountAndClosesAgain()
+    {
+        var first = NewTab();
+        var host = new MainWindowViewModel(first);
+        Assert.False(first.NewWorkspaceCommand.CanExecute(null));
+        await SignUpAsync(first);
+
+        first.NewWorkspaceCommand.Execute(null);
+        var second = host.SelectedWorkspace;
+        _tabs.Add(second);
+        Assert.Equal([first, second], host.Workspaces);
+        Assert.Equal(first.License, second.License);
+        Assert.Equal("Free", second.LicenseTierDisplay);
+        Assert.True(second.CloseWorkspaceCommand.CanExecute(null));
+
+        first.SwitchThemeCommand.Execute("Dracula");
+        Assert.Equal(ThemeKind.Dracula, second.CurrentTheme);
+
+        second.CloseWorkspaceCommand.Execute(null);
+        Assert.Equal([first], host.Workspaces);
+        Assert.Same(first, host.SelectedWorkspace);
+        Assert.False(first.CloseWorkspaceCommand.CanExecute(null));
+
+        first.NewWorkspaceCommand.Execute(null);
+        _tabs.Add(host.SelectedWorkspace);
+        first.LogoutCommand.Execute(null);
+        await Until(() => !first.IsAuthenticated);
+        Assert.False(host.SelectedWorkspace.IsAuthenticated);
+        Assert.False(host.SelectedWorkspace.CanManageWorkspaces);
+    }
+
+    [AvaloniaFact]
+    public void SwitchThemeCommandChangesTheTheme()
+    {
+        var tab = NewTab();
+
+        tab.SwitchThemeCommand.Execute("Light");
+
+        Assert.Equal(ThemeKind.Light, tab.CurrentTheme);
+        Assert.True(tab.IsLight);
+        Assert.Equal([ThemeKind.Light], tab.AvailableThemes.Where(t => t.IsActive).Select(t => t.Kind));
+        Assert.Equal(Color.Parse(ThemeOption.PaletteFor(ThemeKind.Light).Primary),
+            ((ISolidColorBrush)Application.Current!.FindResource("AccentPrimaryBrush")!).Color);
+        Assert.Equal(ThemeKind.Light, new ThemeService().LoadPersistedTheme());
+    }
+}
