@@ -26,11 +26,11 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     /// <summary>A tab that leaves the machine alone: no theme, tools, stored session or last project.</summary>
-    private MainViewModel NewTab()
+    private MainViewModel NewTab(bool restoreAccount = false)
     {
         var tab = new MainViewModel(new MainViewModelOptions
         {
-            InitializeEnvironment = false, RestoreAccount = false, RestoreProject = false,
+            InitializeEnvironment = false, RestoreAccount = restoreAccount, RestoreProject = false,
             AuditDirectory = Path.Combine(_dir, "audit"),
             Recovery = new RunRecoveryService(Path.Combine(_dir, "recovery")),
         });
@@ -78,6 +78,36 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Empty(tab.MyRunners);
         Assert.Equal(MainViewModel.ViewKind.Home, tab.CurrentView);
         Assert.Null(new AuthService().LoadPersistedToken());
+    }
+
+    [AvaloniaFact]
+    public async Task StoredSessionSignsInAtStart()
+    {
+        var email = await SignUpAsync(NewTab());
+
+        var restored = NewTab(restoreAccount: true);
+
+        await Until(() => restored.IsAuthenticated);
+        Assert.Equal(email, restored.License!.Email);
+    }
+
+    [AvaloniaFact]
+    public async Task UnlockingNeedsTheAccountPassword()
+    {
+        var tab = NewTab();
+        await SignUpAsync(tab);
+        tab.ShareLock(true);
+
+        tab.UnlockPassword = "spatne-heslo";
+        tab.UnlockCommand.Execute(null);
+        await Until(() => !tab.UnlockBusy && tab.UnlockError.Length > 0);
+        Assert.True(tab.IsLocked);
+        Assert.True(tab.IsAuthenticated);
+
+        tab.UnlockPassword = Password;
+        tab.UnlockCommand.Execute(null);
+        await Until(() => !tab.IsLocked);
+        Assert.Equal("", tab.UnlockError);
     }
 
     [AvaloniaFact]

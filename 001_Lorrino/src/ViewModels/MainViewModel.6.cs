@@ -276,7 +276,8 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
                 var items = await Task.Run(() => _evidenceService.List(planning));
-            foreach (var item in items) EvidenceItems.Add(new EvidenceItemViewModel(item));
+            foreach (var item in items.Where(i => EvidenceSelectedPhase is null or "Všechny fáze" || i.Phase == EvidenceSelectedPhase)) EvidenceItems.Add(new EvidenceItemViewModel(item));
+            ShowEvidenceSummary(items);
         }
         catch { }
     }

@@ -142,6 +142,20 @@ public sealed partial class MainViewModel
         RefreshGuided();
     }
 
+    /// <summary>
+    /// Filters are only added, never cleared: a cleared list would reset the bound selection, whose setter
+    /// refreshes the evidence again.
+    /// </summary>
+    private void ShowEvidenceSummary(IEnumerable<EvidenceService.EvidenceItem> items)
+    {
+        var phases = (CurrentProject?.Phases.Select(p => "Phase " + p.NumberLabel) ?? []).Concat(items.Select(i => i.Phase));
+        foreach (var phase in phases.Prepend("Všechny fáze").Where(p => p != "—").Distinct().Except(EvidencePhaseFilters).ToList())
+            EvidencePhaseFilters.Add(phase);
+        EvidenceScreenshotsText = EvidenceItems.Count(i => i.Kind == "Screenshot").ToString();
+        EvidenceLogsText = EvidenceItems.Count(i => i.Kind == "Log").ToString();
+        EvidenceDecisionsText = EvidenceItems.Count(i => i.Kind == "Rozhodnutí").ToString();
+    }
+
     private async Task BrowserDaemonAsync(bool start)
     {
         DaemonStatus = start ? "Spouštím daemon..." : "Zastavuji daemon...";

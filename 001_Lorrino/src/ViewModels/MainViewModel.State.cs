@@ -193,6 +193,7 @@ public sealed partial class MainViewModel
     public ObservableCollection<StateParser.TimelineEvent> TimelineEvents { get; } = new();
     public ObservableCollection<WorktreeViewModel> Worktrees { get; } = new();
     public ObservableCollection<EvidenceItemViewModel> EvidenceItems { get; } = new();
+    public ObservableCollection<string> EvidencePhaseFilters { get; } = new() { "Všechny fáze" };
     public ObservableCollection<DocsService.DocEntry> DocsEntries { get; } = new();
     public ObservableCollection<TestsService.CiRun> CiRuns { get; } = new();
     public ObservableCollection<McpServer> McpServers { get; } = new();
@@ -204,6 +205,9 @@ public sealed partial class MainViewModel
     public IReadOnlyList<string> AgentLanguages { get; } = LanguageService.Codes.Select(LanguageService.NameFor).ToList();
     public IReadOnlyList<string> SupportKindLabels { get; } = SupportService.Kinds.Select(k => k.Label).ToList();
     public IReadOnlyList<RunnerMode> RunnerModes { get; } = Enum.GetValues<RunnerMode>();
+    public IReadOnlyList<string> ApiMethods { get; } = ["GET", "POST", "PUT", "PATCH", "DELETE"];
+    public IReadOnlyList<string> WizardGranularityOptions { get; } = ["Coarse", "Medium", "Fine"];
+    public IReadOnlyList<string> WizardModelProfileOptions { get; } = ["Balanced", "Quality", "Budget"];
     /// <summary>"N Name" items: RuntimeNumber parses the leading number (RuntimeToAgentKey).</summary>
     public IReadOnlyList<string> RuntimeOptions { get; } =
     [
