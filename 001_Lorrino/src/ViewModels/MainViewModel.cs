@@ -677,7 +677,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private bool _agentIsRunning;
     private bool _agentBypassMode;
-    private string? _agentSelectedModel;
+    private string? _agentSelectedModel = "default";
     private bool _conversionRunning;
     private bool _hasConversionOutput;
     private ResumeService.ContextInfo? _resumeContext;
