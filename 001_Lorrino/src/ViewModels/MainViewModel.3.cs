@@ -105,6 +105,7 @@ public sealed partial class MainViewModel : ObservableObject
             // disappear. A failure keeps the previous list.
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
+                if (_shuttingDown || License?.SessionToken != sessionToken) return;
                 MyDevices.Clear();
                 foreach (var d in devices) MyDevices.Add(d);
             });
@@ -121,6 +122,7 @@ public sealed partial class MainViewModel : ObservableObject
             var runners = await _authService.GetRunnersAsync(sessionToken);
             Avalonia.Threading.Dispatcher.UIThread.Post(() =>
             {
+                if (_shuttingDown || License?.SessionToken != sessionToken) return;
                 MyRunners.Clear();
                 foreach (var r in runners) MyRunners.Add(r);
             });
