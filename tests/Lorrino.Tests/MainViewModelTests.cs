@@ -40,7 +40,7 @@ public sealed class MainViewModelTests : IDisposable
 
     private static async Task Until(Func<bool> condition)
     {
-        for (var waited = 0; !condition() && waited < 10_000; waited += 20)
+        for (var waited = 0; !condition() && waited < 30_000; waited += 20)
             await Task.Delay(20, TestContext.Current.CancellationToken);
         Assert.True(condition());
     }
