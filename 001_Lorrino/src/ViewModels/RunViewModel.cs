@@ -120,6 +120,12 @@ public sealed class RunViewModel
     /// <summary>Where the run belongs — this machine or another one.</summary>
     public string WhereText => IsThisMachine ? "tento stroj" : "jiný stroj";
 
+    /// <summary>Name of the machine running it, or where it belongs when the backend names none.</summary>
+    public string MachineName => string.IsNullOrWhiteSpace(_run.RunnerName) ? WhereText : _run.RunnerName;
+
+    /// <summary>Folder name of the run's working directory.</summary>
+    public string RepoName => System.IO.Path.GetFileName((_run.WorkDir ?? "").TrimEnd('/', '\\'));
+
     /// <summary>Czech time line: how long it's been running, or how long it ran before ending.</summary>
     public string TimeText
     {

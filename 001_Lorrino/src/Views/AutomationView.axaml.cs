@@ -6,7 +6,7 @@ public partial class AutomationView : UserControl
 {
     public AutomationView()
     {
-        // Loads the AXAML layout, whose compiled bindings expect an AutomationViewModel
+        // Loads the AXAML layout, whose compiled bindings expect a MainViewModel
         // DataContext.
         InitializeComponent();
     }

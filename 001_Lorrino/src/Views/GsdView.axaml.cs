@@ -9,7 +9,7 @@ public partial class GsdView : UserControl
 {
     public GsdView()
     {
-        // Loads the XAML, whose compiled bindings expect a ProjectTabViewModel DataContext.
+        // Loads the XAML, whose compiled bindings expect a MainViewModel DataContext.
         InitializeComponent();
     }
 }

@@ -3,7 +3,7 @@ using Avalonia.Controls;
 namespace Lorrino.Views {
     public partial class WizardView : UserControl {
         public WizardView() {
-            // Loads WizardView.axaml; its compiled bindings expect a WizardViewModel DataContext.
+            // Loads WizardView.axaml; its compiled bindings expect a MainViewModel DataContext.
             this.InitializeComponent();
         }
     }
