@@ -1,0 +1,107 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Iciclecreek.Terminal;
+using Lorrino.Models;
+using Lorrino.Services;
+using Lorrino.ViewModels;
+using Lorrino.Views;
+
+namespace Lorrino.Tests;
+
+/// <summary>The agent and project screens, driven through their views on a tab that has the sample project open.</summary>
+[Collection("PATH")]
+public sealed class ScreenViewsATests : IDisposable
+{
+    private readonly SampleProject _project = new();
+    private readonly StandInEnvironment _path = new();
+    private readonly Window _window = new() { Width = 1400, Height = 1800 };
+    private readonly MainViewModel _tab;
+
+    public ScreenViewsATests()
+    {
+        _tab = new MainViewModel(new MainViewModelOptions
+        {
+            InitializeEnvironment = false, RestoreAccount = false, RestoreProject = false,
+            AuditDirectory = Path.Combine(_project.Temp, "audit"),
+            Recovery = new RunRecoveryService(Path.Combine(_project.Temp, "recovery")),
+            // A signed-in free account, as a second tab gets it (CreateWorkspace).
+            InitialLicense = new LicenseInfo("jana@firma.cz", "Jana", "", "user", "free", "active", null, "token"),
+        });
+        _tab.SelectedProjectPath = _project.Root;
+    }
+
+    public void Dispose()
+    {
+        _tab.Shutdown();
+        _window.Close();
+        _path.Dispose();
+        _project.Dispose();
+    }
+
+    private T Show<T>(T view) where T : Control
+    {
+        view.DataContext = _tab;
+        _window.Content = view;
+        _window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return view;
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(clock.ElapsedMilliseconds < 15000, "timed out");
+            await Task.Delay(20);
+            Dispatcher.UIThread.RunJobs();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task AgentScreenRunsTheAgentInItsTerminalAndStopsIt()
+    {
+        var view = Show(new AgentView());
+        view.FindControl<ComboBox>("AgentPresetSelector")!.SelectedItem = "Claude Code";
+        Assert.Equal("claude", _tab.AgentCommand);
+
+        _tab.AgentStart.Execute(null);
+        var terminal = view.GetVisualDescendants().OfType<TerminalControl>().Single();
+        string Shown() => terminal.GetVisualDescendants().OfType<SelectableTextBlock>().Single().Text ?? "";
+        await Until(() => Shown().Contains("claude (stand-in) cwd: " + _project.Root));
+        Assert.True(_tab.AgentIsRunning);
+        Assert.Equal("Běží", _tab.AgentRunStateText);
+
+        _tab.AgentStop.Execute(null);
+        await Until(() => !_tab.AgentIsRunning);
+        Assert.StartsWith("stopped (exit", _tab.AgentStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task PlansScreenListsThePhasesAndTickingAPlanWritesTheRoadmap()
+    {
+        _tab.GoPlans.Execute(null);
+        var view = Show(new PlansView());
+        var boxes = view.GetVisualDescendants().OfType<CheckBox>().ToList();
+        Assert.Equal(["01-01 Project skeleton", "01-02 CI pipeline", "02-01 Login API", "02-02 Login UI", "02.1-01 Rate limiting"],
+            boxes.Select(b => b.Content as string));
+        Assert.Equal([true, true, true, false, false], boxes.Select(b => b.IsChecked == true));
+        Assert.Contains("Fáze 2.1", view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
+
+        var box = boxes[3];
+        var centre = box.TranslatePoint(new Point(8, box.Bounds.Height / 2), _window)!.Value;
+        _window.MouseDown(centre, MouseButton.Left);
+        _window.MouseUp(centre, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Contains("- [x] 02-02 Login UI", await File.ReadAllTextAsync(Path.Combine(_project.Planning, "ROADMAP.md")));
+        Assert.True(box.IsChecked);
+        Assert.Equal("Celkem: 4/5 plánů hotových (80%)", _tab.PlansOverallProgress);
+    }
+}
