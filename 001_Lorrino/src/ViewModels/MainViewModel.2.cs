@@ -23,7 +23,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     public string AutomationProjectInfo =>
         CurrentProject?.HasPlanning == true
-            ? $"Projekt: {CurrentProject.Name}\nCesta: {CurrentProject.RootPath}\nEvidence složka: {CurrentProject.RootPath}\\.planning\\evidence\\"
+            ? $"Projekt: {CurrentProject.Name}\nCesta: {CurrentProject.RootPath}\nEvidence složka: {Path.Combine(CurrentProject.RootPath, ".planning", "evidence")}"
             : "Nejprve v Prohlížeči otevři projekt s .planning/ (pro evidence ukládání).";
     public string SetupTerminalOutput { get => _setupTerminalOutput; set => Set(ref _setupTerminalOutput, value); }
     public string SetupOverallStatus { get => _setupOverallStatus; set => Set(ref _setupOverallStatus, value); }

@@ -469,6 +469,7 @@ public sealed partial class MainViewModel : ObservableObject
             Raise(nameof(HasCurrentProject));
             Raise(nameof(HasFilesToBackup));
             Raise(nameof(AgentTerminalTitle));
+            Raise(nameof(SelectedDocMarkdown)); Raise(nameof(AutomationProjectInfo));
             RefreshAgentContext();
             ((object?)ResumeProject as RelayCommand)?.RaiseCanExecuteChanged();
             ((object?)StartRunner as RelayCommand)?.RaiseCanExecuteChanged();
