@@ -11,23 +11,11 @@ namespace Lorrino.Views;
 
 // Přehled nainstalovaných AI agentů: graf uzlů na Canvasu a karty agentů.
 
-public class AgentiView : UserControl
+public partial class AgentiView : UserControl
 {
     public AgentiView()
     {
         // Loads the markup layout; without this call the control stays empty.
         InitializeComponent();
-    }
-
-    /// <summary>
-    /// Passing false skips the markup load.
-    /// </summary>
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-
     }
 }

@@ -14,11 +14,6 @@ namespace Lorrino.Views;
 
 public partial class CloudStorageView : UserControl
 {
-    public CloudStorageView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds one provider row in code. The bindings use relative paths, so values come from the
     /// DataContext the row inherits, which must expose Icon, Name, Description and IsConnected.

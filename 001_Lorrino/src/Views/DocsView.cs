@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Lorrino.Views
 {
-    public class DocsView : global::Avalonia.Controls.UserControl
+    public partial class DocsView : global::Avalonia.Controls.UserControl
     {
         public DocsView() { InitializeComponent(true); }
         private void DocSelectionChanged(object? sender, Avalonia.Controls.SelectionChangedEventArgs e) {
@@ -14,13 +14,5 @@ namespace Lorrino.Views
             if (vm.DocsOpenCommand?.CanExecute(doc) == true) vm.DocsOpenCommand.Execute(doc);
         }
     }
-
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                AvaloniaXamlLoader.Load(this);
-            }
-        }
     }
 }

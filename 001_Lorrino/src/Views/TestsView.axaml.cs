@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace Lorrino.Views;
+
+public partial class TestsView : UserControl
+{
+    public TestsView()
+    {
+        InitializeComponent();
+    }
+}
