@@ -427,7 +427,7 @@ public sealed partial class MainViewModel : ObservableObject
         TestsOutput = "SpouĹˇtĂ\u00ADm: " + TestsCommand + "...\n";
         // Streamed lines are appended live. A non-empty final Output then replaces the streamed
         // text.
-        var result = await _testsService.RunTestsAsync(root, line => Dispatcher.UIThread.Post(() => TestsOutput = TestsOutput + line + "\n"));
+        var result = await _testsService.RunTestsAsync(root, line => { TestsOutput = TestsOutput + line + "\n"; });
         TestsPassed = result.Passed;
         TestsFailed = result.Failed;
         TestsDuration = result.Duration;
