@@ -66,8 +66,14 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal("Aktivní", tab.LicenseStatusDisplay);
         Assert.Equal(email, tab.LockedAsText);
         Assert.True(tab.IsPremiumLocked);
-        tab.GoAccount.Execute(null);
-        await Until(() => tab.MyDevices.Count == 1 && tab.MyRunners.Count == 1);
+        // Reporting the device and registering the machine run in the background after sign-in, so the
+        // Account screen is opened again until both have reached the server.
+        for (var tries = 0; tries < 60 && !(tab.MyDevices.Count == 1 && tab.MyRunners.Count == 1); tries++)
+        {
+            tab.GoAccount.Execute(null);
+            await Task.Delay(500, TestContext.Current.CancellationToken);
+        }
+        Assert.True(tab.MyDevices.Count == 1 && tab.MyRunners.Count == 1);
         Assert.Equal(Environment.MachineName, tab.MyDevices[0].Name);
         Assert.Equal(MainViewModel.ViewKind.Account, tab.CurrentView);
 
