@@ -68,10 +68,11 @@ public sealed class MainViewModelTests : IDisposable
         Assert.True(tab.IsPremiumLocked);
         // Reporting the device and registering the machine run in the background after sign-in, so the
         // Account screen is opened again until both have reached the server.
-        for (var tries = 0; tries < 60 && !(tab.MyDevices.Count == 1 && tab.MyRunners.Count == 1); tries++)
+        for (var tries = 0; tries < 60; tries++)
         {
             tab.GoAccount.Execute(null);
             await Task.Delay(500, TestContext.Current.CancellationToken);
+            if (tab.MyDevices.Count == 1 && tab.MyRunners.Count == 1) break;
         }
         Assert.True(tab.MyDevices.Count == 1 && tab.MyRunners.Count == 1);
         Assert.Equal(Environment.MachineName, tab.MyDevices[0].Name);
