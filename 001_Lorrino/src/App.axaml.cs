@@ -22,7 +22,6 @@ public partial class App : Application
         base.OnFrameworkInitializationCompleted();
     }
 
-    /// <summary>Until the shell's views are in, the window shows the first tab's sign-in screen.</summary>
     internal static MainWindow CreateMainWindow(MainWindowViewModel? workspaces = null) =>
-        new() { DataContext = (workspaces ?? new MainWindowViewModel(new MainViewModel())).SelectedWorkspace.LoginVm };
+        new() { DataContext = workspaces ?? new MainWindowViewModel(new MainViewModel()) };
 }

@@ -25,7 +25,7 @@ public class ShellTests
         var window = App.CreateMainWindow();
         window.Show();
 
-        Assert.NotNull(window.GetVisualDescendants().OfType<LoginView>().SingleOrDefault());
+        Assert.True(window.GetVisualDescendants().OfType<LoginView>().Single().IsEffectivelyVisible);
         Assert.Equal(PaletteColor(ThemeOption.PaletteFor(ThemeKind.Nord).Content), Brush("BgContentBrush"));
         window.Close();
     }

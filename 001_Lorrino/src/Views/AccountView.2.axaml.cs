@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Lorrino.Providers;
 using Lorrino.Services;
 using Lorrino.ViewModels;
 
@@ -92,7 +91,7 @@ public partial class AccountView : UserControl
         SetDynamicResource(removeButton, StyledElement.ThemeProperty, "GhostButton");
         // The row's DataContext is the account item, so the command is looked up on the
         // DataContext of the enclosing ItemsControl, which holds the list's view model.
-        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.RemoveAccountCommand")
+        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.DeleteMyDeviceCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

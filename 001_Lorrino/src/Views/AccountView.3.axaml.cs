@@ -36,8 +36,8 @@ namespace Lorrino.Views
                     VerticalAlignment = VerticalAlignment.Center
                 };
                 // Bindings with no explicit source resolve against the DataContext inherited from
-                // the parent, so the row's data object must expose Label, Detail, Value and Note.
-                labelText.Bind(TextBlock.TextProperty, new Binding("Label"));
+                // the parent, so the row's data object must expose Feature, Free, Premium and Fulltime (PlanRow).
+                labelText.Bind(TextBlock.TextProperty, new Binding("Feature"));
                 grid.Children.Add(labelText);
 
                 var detailText = new TextBlock
@@ -46,7 +46,7 @@ namespace Lorrino.Views
                     HorizontalAlignment = HorizontalAlignment.Center
                 };
                 Grid.SetColumn(detailText, 1);
-                detailText.Bind(TextBlock.TextProperty, new Binding("Detail"));
+                detailText.Bind(TextBlock.TextProperty, new Binding("Free"));
                 // GetResourceObservable keeps the brush live: if the theme's FgMutedBrush changes
                 // at runtime, the foreground updates without rebuilding the row.
                 detailText.Bind(TextBlock.ForegroundProperty, detailText.GetResourceObservable("FgMutedBrush"));
@@ -59,7 +59,7 @@ namespace Lorrino.Views
                     HorizontalAlignment = HorizontalAlignment.Center
                 };
                 Grid.SetColumn(valueText, 2);
-                valueText.Bind(TextBlock.TextProperty, new Binding("Value"));
+                valueText.Bind(TextBlock.TextProperty, new Binding("Premium"));
                 valueText.Bind(TextBlock.ForegroundProperty, valueText.GetResourceObservable("AccentPrimaryBrush"));
                 grid.Children.Add(valueText);
 
@@ -69,7 +69,7 @@ namespace Lorrino.Views
                     HorizontalAlignment = HorizontalAlignment.Center
                 };
                 Grid.SetColumn(noteText, 3);
-                noteText.Bind(TextBlock.TextProperty, new Binding("Note"));
+                noteText.Bind(TextBlock.TextProperty, new Binding("Fulltime"));
                 noteText.Bind(TextBlock.ForegroundProperty, noteText.GetResourceObservable("FgMutedBrush"));
                 grid.Children.Add(noteText);
 

@@ -9,8 +9,8 @@ namespace Lorrino.Views;
 public partial class AccountView : UserControl
 {
     /// <summary>
-    /// Bindings are relative to the row's DataContext, so each entry needs Time, Title, Kind,
-    /// Source, Message, Hint and HasHint members.
+    /// Bindings are relative to the row's DataContext, so each entry needs TimeText, Number, KindLabel,
+    /// StatusText, Description, Resolution and HasResolution members (SupportTicketViewModel).
     /// </summary>
     private static Control BuildEntryRow()
     {
@@ -34,7 +34,7 @@ public partial class AccountView : UserControl
 
         var time = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Time"),
+            [!TextBlock.TextProperty] = new Binding("TimeText"),
             FontFamily = new FontFamily("monospace"),
             FontSize = 12,
         };
@@ -43,7 +43,7 @@ public partial class AccountView : UserControl
 
         var title = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Title"),
+            [!TextBlock.TextProperty] = new Binding("Number"),
             FontSize = 12,
             FontWeight = FontWeight.SemiBold,
         };
@@ -52,7 +52,7 @@ public partial class AccountView : UserControl
 
         var kind = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Kind"),
+            [!TextBlock.TextProperty] = new Binding("KindLabel"),
             FontSize = 12,
         };
         BindResource(kind, TextBlock.ForegroundProperty, "FgMutedBrush");
@@ -60,7 +60,7 @@ public partial class AccountView : UserControl
 
         var source = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Source"),
+            [!TextBlock.TextProperty] = new Binding("StatusText"),
             FontSize = 12,
         };
         BindResource(source, TextBlock.ForegroundProperty, "FgMutedBrush");
@@ -68,18 +68,18 @@ public partial class AccountView : UserControl
 
         var message = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Message"),
+            [!TextBlock.TextProperty] = new Binding("Description"),
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
         };
         body.Children.Add(message);
 
-        // HasHint alone controls visibility; Hint text is not checked, so an entry with text but
-        // HasHint false shows nothing.
+        // HasResolution alone controls visibility; Resolution text is not checked, so an entry with text but
+        // HasResolution false shows nothing.
         var hint = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Hint"),
-            [!Visual.IsVisibleProperty] = new Binding("HasHint"),
+            [!TextBlock.TextProperty] = new Binding("Resolution"),
+            [!Visual.IsVisibleProperty] = new Binding("HasResolution"),
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
         };

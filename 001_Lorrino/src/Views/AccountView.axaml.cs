@@ -17,7 +17,17 @@ namespace Lorrino.Views;
 /// </summary>
 public partial class AccountView : UserControl
 {
-    public AccountView() => InitializeComponent();
+    public AccountView()
+    {
+        InitializeComponent();
+        // The row builders live in code, so the lists get their templates here.
+        RunnerList.ItemTemplate = MachineItemTemplate;
+        DeviceList.ItemTemplate = AccountRowTemplate;
+        FeatureList.ItemsPanel = WrapItemsPanel;
+        FeatureList.ItemTemplate = CheckedTagTemplate;
+        PlanTable.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_12.Build_5(null!));
+        TicketList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEntryRow());
+    }
 
     /// <summary>
     /// Řádek registrovaného stroje: název, doplňující údaj, štítek a tlačítko pro odebrání.
@@ -97,7 +107,7 @@ public partial class AccountView : UserControl
         // The row's DataContext is the machine item, so the command is taken from the DataContext
         // of the nearest enclosing ItemsControl. If the template is used outside an ItemsControl,
         // the binding finds no source and the button gets no command.
-        remove.Bind(Button.CommandProperty, new Binding("DataContext.RemoveMachineCommand")
+        remove.Bind(Button.CommandProperty, new Binding("DataContext.DeleteMyRunnerCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

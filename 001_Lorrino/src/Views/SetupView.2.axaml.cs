@@ -10,6 +10,6 @@ namespace Lorrino.Views;
 public partial class SetupView : UserControl
 {
     // Items panel that lays the choices out three to a row.
-    internal static readonly ITemplate<Panel?> ThreeColumnItemsPanel =
+    public static readonly ITemplate<Panel?> ThreeColumnItemsPanel =
         new FuncTemplate<Panel?>(() => new UniformGrid { Columns = 3 });
 }
