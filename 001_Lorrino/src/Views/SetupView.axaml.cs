@@ -31,6 +31,14 @@ public partial class SetupView : UserControl
             vm.SwitchThemeCommand.Execute(Services.ThemeKind.Catppuccin.ToString());
     }
 
+    private void OnTwoFactorToggled(object? sender, RoutedEventArgs e)
+    {
+        // The setter only opens the dialog and keeps the old value; a binding ignores a change raised with an
+        // unchanged value, so the switch is set back to the real value here.
+        if (sender is ToggleSwitch toggle && DataContext is MainViewModel vm)
+            toggle.IsChecked = vm.TwoFactorEnabled;
+    }
+
     private void OnOpenUrl(object? sender, RoutedEventArgs e)
     {
         // The URL comes from the clicked button's Tag; a button without a string Tag opens
