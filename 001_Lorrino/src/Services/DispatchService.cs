@@ -319,6 +319,7 @@ public sealed class DispatchService : IDisposable
         try
         {
             RunEventQueue.CleanupDrained(TimeSpan.FromDays(7));
+            if (!Directory.Exists(RunEventQueue.DefaultDirectory)) return;
             foreach (var file in Directory.EnumerateFiles(RunEventQueue.DefaultDirectory, "*.jsonl"))
             {
                 var runId = Path.GetFileNameWithoutExtension(file);
