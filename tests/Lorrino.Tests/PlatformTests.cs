@@ -44,6 +44,26 @@ public class PlatformTests : IDisposable
         Assert.Equal(changed, new SettingsService().Load());
     }
 
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public void SecuritySwitchInOneTabReachesTheOtherTabs()
+    {
+        var first = new MainViewModel(new MainViewModelOptions
+        {
+            InitializeEnvironment = false, RestoreAccount = false, RestoreProject = false, AuditDirectory = _dir,
+            Recovery = new RunRecoveryService(Path.Combine(_dir, "recovery")),
+        });
+        var host = new MainWindowViewModel(first);
+        host.AddWorkspace();
+        var second = host.SelectedWorkspace;
+
+        first.AgentSandboxEnabled = !first.AgentSandboxEnabled;
+
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(first.AgentSandboxEnabled, second.AgentSandboxEnabled);
+        host.Shutdown();
+    }
+
     [Theory]
     [InlineData("git worktree remove --force /src/app-ui", true)]
     [InlineData("git reset --hard HEAD~1", true)]

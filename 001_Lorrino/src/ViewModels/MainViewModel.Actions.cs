@@ -162,4 +162,22 @@ public sealed partial class MainViewModel
         var ok = start ? await _browser.StartDaemonAsync() : await _browser.StopDaemonAsync();
         DaemonStatus = ok ? (start ? "Daemon běží." : "Daemon zastaven.") : "Selhalo — viz terminál.";
     }
+
+    /// <summary>The security switches; each one saves all of them, so the other tabs reload them.</summary>
+    internal static readonly string[] SecuritySettingNames =
+    [
+        nameof(TwoFactorEnabled), nameof(LockOnInactivityEnabled), nameof(AgentSandboxEnabled), nameof(DestructiveConfirmEnabled),
+        nameof(AuditLogEnabled), nameof(MaskSensitiveDataEnabled), nameof(AutoLogoutTokensEnabled), nameof(HermesRemoteEnabled),
+    ];
+
+    /// <summary>Another tab saved the security settings: this tab applies the saved values and shows them.</summary>
+    internal void ReloadSecuritySettings()
+    {
+        if (_settingsService.Load() == new SettingsService.SecuritySettings(_twoFactorEnabled, _lockOnInactivityEnabled,
+                _agentSandboxEnabled, _destructiveConfirmEnabled, _auditLogEnabled, _maskSensitiveDataEnabled,
+                _autoLogoutTokensEnabled, _hermesRemoteEnabled)) return;
+        LoadSecuritySettings();
+        foreach (var name in SecuritySettingNames) Raise(name);
+        Raise(nameof(IsRemoteHermesMode));
+    }
 }

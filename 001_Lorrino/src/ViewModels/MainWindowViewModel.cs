@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using Avalonia.Threading;
 using Lorrino.Services;
 
 namespace Lorrino.ViewModels;
@@ -78,7 +79,8 @@ public sealed class MainWindowViewModel : ObservableObject
     private void OnWorkspaceChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (sender is not MainViewModel tab) return;
-        if (!_sharing && e.PropertyName is nameof(MainViewModel.License) or nameof(MainViewModel.IsLocked) or nameof(MainViewModel.CurrentTheme))
+        var security = MainViewModel.SecuritySettingNames.Contains(e.PropertyName);
+        if (!_sharing && (security || e.PropertyName is nameof(MainViewModel.License) or nameof(MainViewModel.IsLocked) or nameof(MainViewModel.CurrentTheme)))
         {
             _sharing = true;
             try
@@ -87,6 +89,8 @@ public sealed class MainWindowViewModel : ObservableObject
                 {
                     if (e.PropertyName == nameof(MainViewModel.License)) other.ShareAccountFrom(tab);
                     else if (e.PropertyName == nameof(MainViewModel.IsLocked)) other.ShareLock(tab.IsLocked);
+                    // The switch raises its change before it saves, so the others read the file afterwards.
+                    else if (security) Dispatcher.UIThread.Post(other.ReloadSecuritySettings);
                     else other.SyncTheme(tab.CurrentTheme);
                 }
             }
