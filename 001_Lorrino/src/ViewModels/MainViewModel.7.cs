@@ -99,6 +99,7 @@ namespace Lorrino.ViewModels
                 ? "✓ Vše nainstalováno."
                 : "Chybí: " + string.Join(", ", missing);
             Raise("SetupOverallOk");
+            Raise(nameof(EnvReady));
         }
 
         private async Task SetupInstallGsdBrowserAsync()
