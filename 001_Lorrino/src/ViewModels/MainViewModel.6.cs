@@ -695,7 +695,9 @@ public sealed partial class MainViewModel : ObservableObject
     {
         SelectedProjectPath = path;
 
-        var det = ProjectStateDetector.Detect(path, CurrentProject, EnvReady);
+        // A locked tab keeps its project when another folder is dropped, so that folder is read on its own.
+        var project = RecentProjectsService.SamePath(CurrentProject?.RootPath, path) ? CurrentProject : _reader.Load(path);
+        var det = ProjectStateDetector.Detect(path, project, EnvReady);
         _smartPath = path;
         _smartActionKind = det.PrimaryActionKind;
         SmartIcon = det.Icon;
