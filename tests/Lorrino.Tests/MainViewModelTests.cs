@@ -38,12 +38,6 @@ public sealed class MainViewModelTests : IDisposable
         return tab;
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition() && waited < 30_000; waited += 20)
-            await Task.Delay(20, TestContext.Current.CancellationToken);
-        Assert.True(condition());
-    }
 
     private static async Task<string> SignUpAsync(MainViewModel tab)
     {
@@ -52,7 +46,7 @@ public sealed class MainViewModelTests : IDisposable
         tab.LoginVm.Email = email;
         tab.LoginVm.Password = Password;
         tab.LoginVm.SubmitCommand.Execute(null);
-        await Until(() => tab.IsAuthenticated);
+        await Wait.Until(() => tab.IsAuthenticated);
         return email;
     }
 
@@ -79,7 +73,7 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Equal(MainViewModel.ViewKind.Account, tab.CurrentView);
 
         tab.LogoutCommand.Execute(null);
-        await Until(() => !tab.IsAuthenticated);
+        await Wait.Until(() => !tab.IsAuthenticated);
         Assert.Equal("—", tab.LicenseTierDisplay);
         Assert.Empty(tab.MyDevices);
         Assert.Empty(tab.MyRunners);
@@ -94,7 +88,7 @@ public sealed class MainViewModelTests : IDisposable
 
         var restored = NewTab(restoreAccount: true);
 
-        await Until(() => restored.IsAuthenticated);
+        await Wait.Until(() => restored.IsAuthenticated);
         Assert.Equal(email, restored.License!.Email);
     }
 
@@ -107,13 +101,13 @@ public sealed class MainViewModelTests : IDisposable
 
         tab.UnlockPassword = "spatne-heslo";
         tab.UnlockCommand.Execute(null);
-        await Until(() => !tab.UnlockBusy && tab.UnlockError.Length > 0);
+        await Wait.Until(() => !tab.UnlockBusy && tab.UnlockError.Length > 0);
         Assert.True(tab.IsLocked);
         Assert.True(tab.IsAuthenticated);
 
         tab.UnlockPassword = Password;
         tab.UnlockCommand.Execute(null);
-        await Until(() => !tab.IsLocked);
+        await Wait.Until(() => !tab.IsLocked);
         Assert.Equal("", tab.UnlockError);
     }
 
@@ -125,7 +119,7 @@ public sealed class MainViewModelTests : IDisposable
         await _server.SetAccountAsync(new { email, gates = new Dictionary<string, string> { ["Runs"] = "premium" } });
 
         tab.RefreshLicenseCommand.Execute(null);
-        await Until(() => tab.IsScreenLocked(MainViewModel.ViewKind.Runs));
+        await Wait.Until(() => tab.IsScreenLocked(MainViewModel.ViewKind.Runs));
         tab.GoRuns.Execute(null);
 
         Assert.Equal(MainViewModel.ViewKind.Account, tab.CurrentView);
@@ -141,7 +135,7 @@ public sealed class MainViewModelTests : IDisposable
         await SignUpAsync(tab);
 
         tab.StartCheckoutCommand.Execute("premium_1m");
-        await Until(() => !tab.BillingBusy && tab.HasAccountStatusMessage);
+        await Wait.Until(() => !tab.BillingBusy && tab.HasAccountStatusMessage);
 
         Assert.Equal("Platby nejsou v testovacím prostředí dostupné.", tab.AccountStatusMessage);
         Assert.False(tab.CanManageBilling);
@@ -175,7 +169,7 @@ public sealed class MainViewModelTests : IDisposable
         first.NewWorkspaceCommand.Execute(null);
         _tabs.Add(host.SelectedWorkspace);
         first.LogoutCommand.Execute(null);
-        await Until(() => !first.IsAuthenticated);
+        await Wait.Until(() => !first.IsAuthenticated);
         Assert.False(host.SelectedWorkspace.IsAuthenticated);
         Assert.False(host.SelectedWorkspace.CanManageWorkspaces);
     }

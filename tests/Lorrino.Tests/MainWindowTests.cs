@@ -43,12 +43,6 @@ public sealed class MainWindowTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition() && waited < 30_000; waited += 20)
-            await Task.Delay(20, TestContext.Current.CancellationToken);
-        Assert.True(condition());
-    }
 
     /// <summary>Clicks happen on what was last rendered, so the window is laid out and rendered first.</summary>
     private void Click(Control control)
@@ -77,7 +71,7 @@ public sealed class MainWindowTests : IDisposable
         _tab.LoginVm.Email = $"jana{Guid.NewGuid():N}@firma.cz";
         _tab.LoginVm.Password = "tajne-heslo-1";
         _tab.LoginVm.SubmitCommand.Execute(null);
-        await Until(() => _tab.IsAuthenticated);
+        await Wait.Until(() => _tab.IsAuthenticated);
     }
 
     [AvaloniaFact]
@@ -90,7 +84,7 @@ public sealed class MainWindowTests : IDisposable
         boxes[1].Text = "tajne-heslo-2";
         Click(Button(_tab.LoginVm.SubmitCommand));
 
-        await Until(() => _window.FindControl<DockPanel>("Shell")!.IsEffectivelyVisible);
+        await Wait.Until(() => _window.FindControl<DockPanel>("Shell")!.IsEffectivelyVisible);
         Assert.False(login.IsEffectivelyVisible);
         Assert.Same(_tab, Shown<HomeView>().DataContext);
     }
@@ -119,7 +113,7 @@ public sealed class MainWindowTests : IDisposable
         Click(Button(_tab.GoAccount));
 
         var devices = Shown<AccountView>().FindControl<ItemsControl>("DeviceList")!;
-        await Until(() =>
+        await Wait.Until(() =>
         {
             _window.UpdateLayout();
             return devices.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == Environment.MachineName);

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -53,16 +52,7 @@ public sealed class ScreenViewsATests : IDisposable
         return view;
     }
 
-    private static async Task Until(Func<bool> condition)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(clock.ElapsedMilliseconds < 15000, "timed out");
-            await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
+    private static Task Until(Func<bool> condition) => Wait.Until(condition, 15000);
 
     [AvaloniaFact]
     public async Task AgentScreenRunsTheAgentInItsTerminalAndStopsIt()

@@ -49,13 +49,6 @@ public sealed class ScreenViewsBTests : IDisposable
     private static void Click(Button button) =>
         ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var waited = 0; !condition() && waited < 30_000; waited += 20)
-            await Task.Delay(20, TestContext.Current.CancellationToken);
-        Dispatcher.UIThread.RunJobs();
-        Assert.True(condition());
-    }
 
     private static IEnumerable<string?> Texts(Visual view) => view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
 
@@ -72,7 +65,7 @@ public sealed class ScreenViewsBTests : IDisposable
 
         Click(view.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "▶ Spustit testy"));
         Assert.True(_vm.TestsRunning);
-        await Until(() => !_vm.TestsRunning);
+        await Wait.Until(() => !_vm.TestsRunning);
 
         Assert.Equal(("5", "2"), (view.FindControl<TextBlock>("PassedText")!.Text, view.FindControl<TextBlock>("FailedText")!.Text));
         Assert.Contains(Texts(view), t => t?.Contains("Passed: 5") == true);
@@ -93,7 +86,7 @@ public sealed class ScreenViewsBTests : IDisposable
         Assert.Contains("Žádné worktrees", Texts(view));
 
         _vm.GoWorktrees.Execute(null);
-        await Until(() => _vm.Worktrees.Count == 2);
+        await Wait.Until(() => _vm.Worktrees.Count == 2);
 
         var texts = Texts(view).ToList();
         Assert.Contains("2 worktrees", texts);

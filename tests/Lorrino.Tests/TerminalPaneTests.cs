@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -47,16 +46,7 @@ public class TerminalPaneTests : IDisposable
     private static string Shown(TerminalControl terminal) =>
         terminal.GetVisualDescendants().OfType<SelectableTextBlock>().Single().Text ?? "";
 
-    private static async Task Until(Func<bool> condition)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(clock.ElapsedMilliseconds < 10000, "timed out");
-            await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
-        }
-    }
+    private static Task Until(Func<bool> condition) => Wait.Until(condition, 10000);
 
     private static int Count(string text, string part) => text.Split(part).Length - 1;
 
