@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using Lorrino.Services.Platform;
 
 namespace Lorrino.Services;
 
@@ -45,8 +45,7 @@ public sealed class EvidenceService
     public void Open(string path)
     {
         if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
-        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose(); }
-        catch (Exception ex) { Trace.WriteLine($"Nelze otevřít {path}: {ex.Message}"); }
+        ShellIntegration.Open(path);
     }
 
     /// <summary>Deletes only files lying under a <c>.planning/evidence</c> folder.</summary>

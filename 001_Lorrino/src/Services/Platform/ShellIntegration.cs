@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace Lorrino.Services.Platform;
 
-/// <summary>Opens a web address or a folder with the desktop's default program.</summary>
+/// <summary>Opens a web address, a folder or a file with the desktop's default program.</summary>
 public static class ShellIntegration
 {
     public static void OpenUrl(string url) => Open(url);
@@ -10,7 +10,7 @@ public static class ShellIntegration
     public static void OpenFolder(string path) => Open(path);
 
     /// <summary>A missing opener (no xdg-open) is written to the trace, never thrown at the caller.</summary>
-    private static void Open(string target)
+    public static void Open(string target)
     {
         try
         {
