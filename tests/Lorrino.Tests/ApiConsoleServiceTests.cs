@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Lorrino.Services;
 
@@ -7,19 +6,10 @@ namespace Lorrino.Tests;
 
 public class ApiConsoleServiceTests
 {
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     [Fact]
     public async Task RequestToLocalServerShowsStatusTimeAndBody()
     {
-        var port = FreePort();
+        var port = Wait.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -52,7 +42,7 @@ public class ApiConsoleServiceTests
     [InlineData("http://127.0.0.1:{0}/closed")]
     public async Task BadUrlOrRefusedConnectionShowsError(string url)
     {
-        var response = await new ApiConsoleService().SendAsync("GET", string.Format(url, FreePort()), null, "application/json",
+        var response = await new ApiConsoleService().SendAsync("GET", string.Format(url, Wait.FreePort()), null, "application/json",
             TestContext.Current.CancellationToken);
 
         Assert.False(response.Success);

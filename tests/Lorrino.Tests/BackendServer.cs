@@ -16,11 +16,8 @@ public sealed class BackendServer : IDisposable
 
     public BackendServer()
     {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "Lorrino.sln")))
-            dir = Path.GetDirectoryName(dir) ?? throw new InvalidOperationException("Lorrino.sln not found");
         var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
-        start.ArgumentList.Add(Path.Combine(dir, "stubs", "backend", "server.py"));
+        start.ArgumentList.Add(Path.Combine(SampleProject.RepoRoot, "stubs", "backend", "server.py"));
         start.ArgumentList.Add("0");
         _process = Process.Start(start)!;
         var port = _process.StandardOutput.ReadLine() ?? throw new InvalidOperationException("server.py did not start");

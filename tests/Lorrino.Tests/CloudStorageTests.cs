@@ -213,7 +213,7 @@ public sealed class CloudServers : IAsyncDisposable
     public const string AzureKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
     public const string Token = "dobry-token";
 
-    private static readonly string CloudDir = Path.Combine(FindRoot(), "stubs", "cloud");
+    private static readonly string CloudDir = Path.Combine(SampleProject.RepoRoot, "stubs", "cloud");
     private readonly List<Process> _processes = [];
     private Task<string>? _s3, _azure, _tokens;
 
@@ -259,7 +259,7 @@ public sealed class CloudServers : IAsyncDisposable
 
     private async Task<string> StartAsync(string envVar, string path, string file, Func<string, string[]> args)
     {
-        var port = FreePort();
+        var port = Wait.FreePort();
         var process = Process.Start(new ProcessStartInfo(file, args(port.ToString()))
         {
             RedirectStandardOutput = true, RedirectStandardError = true
@@ -287,19 +287,7 @@ public sealed class CloudServers : IAsyncDisposable
         return url;
     }
 
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
 
-    private static string FindRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Lorrino.sln"))) dir = dir.Parent!;
-        return dir.FullName;
-    }
 
     public ValueTask DisposeAsync()
     {

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Lorrino.Services;
 using Lorrino.Services.Platform;
@@ -245,11 +244,7 @@ public sealed class DispatchTests : IDisposable
     [Fact]
     public async Task NothingThrowsWhenTheBackendIsUnreachableAndEventsWaitInTheOutbox()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        Environment.SetEnvironmentVariable("LORRINO_BACKEND_URL", "http://127.0.0.1:" + port);
+        Environment.SetEnvironmentVariable("LORRINO_BACKEND_URL", "http://127.0.0.1:" + Wait.FreePort());
         using var dispatch = new DispatchService();
 
         await Assert.ThrowsAnyAsync<Exception>(() => dispatch.RegisterAsync("token", null));

@@ -12,12 +12,7 @@ public class LaunchDiagnosticsTests
         return dir;
     }
 
-    private static string ClaudeStandIn()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir!.FullName, "Lorrino.sln"))) dir = dir.Parent;
-        return Path.Combine(dir.FullName, "stubs", "bin", "claude");
-    }
+    private static string ClaudeStandIn() => Path.Combine(SampleProject.RepoRoot, "stubs", "bin", "claude");
 
     private static Task<LaunchDiagnosticsResult> Check(LaunchRequest request) =>
         new LaunchDiagnosticsService().CheckAsync(request, TestContext.Current.CancellationToken);
