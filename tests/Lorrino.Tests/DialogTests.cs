@@ -2,10 +2,13 @@ using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Lorrino.Dialogs;
 using static Lorrino.Dialogs.MessageBoxHelper;
 
@@ -77,6 +80,40 @@ public class DialogTests
             Dispatcher.UIThread.Post(() => Click(main.OwnedWindows.Single(), "Zrušit"));
             Assert.Null(PromptDialog.Show("Nový worktree", "Název worktree:", "phase-X-feature"));
             return Task.CompletedTask;
+        });
+    }
+
+    [AvaloniaFact]
+    public async Task CommandPaletteFiltersMovesThroughAllRowsAndRunsTheChosenCommand()
+    {
+        await WithMainWindow(async main =>
+        {
+            string? ran = null;
+            var commands = Enumerable.Range(1, 30)
+                .Select(i => new CommandPalette.Command($"Příkaz {i}", i % 3 == 0 ? "Cloud" : "Přejít", () => ran = $"Příkaz {i}", null))
+                .ToList();
+            CommandPalette.Show(commands);
+            var dialog = Assert.Single(main.OwnedWindows);
+            var list = dialog.GetLogicalDescendants().OfType<ListBox>().Single();
+            var filter = dialog.GetLogicalDescendants().OfType<TextBox>().Single();
+            void Press(Key key) => dialog.KeyPress(key, RawInputModifiers.None, PhysicalKey.None, null);
+
+            filter.Text = "cloud";
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(10, list.ItemCount);
+            Assert.Contains("Příkaz 3", list.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
+            for (var i = 0; i < 12; i++) Press(Key.Down);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(9, list.SelectedIndex);
+
+            filter.Text = "";
+            Dispatcher.UIThread.RunJobs();
+            for (var i = 0; i < 40; i++) { Press(Key.Down); Dispatcher.UIThread.RunJobs(); }
+            Assert.Equal(29, list.SelectedIndex);
+            Press(Key.Up);
+            Press(Key.Enter);
+            await Wait.Until(() => ran is not null);
+            Assert.Equal(((CommandPalette.Command)list.SelectedItem!).Title, ran);
         });
     }
 }

@@ -131,4 +131,22 @@ public sealed class MainWindowTests : IDisposable
 
         Assert.True(lockScreen.IsEffectivelyVisible);
     }
+
+    [AvaloniaFact]
+    public async Task CtrlAInATextBoxSelectsItsTextAndElsewhereOpensTheAgentScreen()
+    {
+        await SignUpAsync();
+        Click(Button(_tab.GoAccount));
+        var box = Shown<AccountView>().GetVisualDescendants().OfType<TextBox>().First(b => b.IsEffectivelyVisible);
+        box.Text = "/tmp/projekt";
+        box.Focus();
+
+        _window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        Assert.Equal(MainViewModel.ViewKind.Account, _tab.CurrentView);
+        Assert.Equal(box.Text, box.SelectedText);
+
+        Button(_tab.GoAccount).Focus();
+        _window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+        Assert.Equal(MainViewModel.ViewKind.Agent, _tab.CurrentView);
+    }
 }

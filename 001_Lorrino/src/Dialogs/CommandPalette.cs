@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -22,7 +23,8 @@ public static class CommandPalette
             MaxHeight = 360,
             Margin = new Avalonia.Thickness(0, 8, 0, 0),
             Background = Avalonia.Media.Brushes.Transparent,
-            ItemTemplate = new FuncDataTemplate<Command>((c, _) => Row(c)),
+            // The list builds and recycles rows before it hands them an item, so a row binds to its item.
+            ItemTemplate = new FuncDataTemplate<Command>((_, _) => Row()),
         };
 
         void Refresh()
@@ -69,13 +71,13 @@ public static class CommandPalette
         _ = dialog.ShowDialog(owner);
     }
 
-    private static Control Row(Command c)
+    private static Control Row()
     {
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("90,*,Auto") };
-        var category = new TextBlock { Text = c.Category, FontSize = 11, VerticalAlignment = VerticalAlignment.Center }
+        var category = new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding(nameof(Command.Category)), FontSize = 11, VerticalAlignment = VerticalAlignment.Center }
             .Themed(TextBlock.ForegroundProperty, "FgMutedBrush");
-        var title = new TextBlock { Text = c.Title, VerticalAlignment = VerticalAlignment.Center };
-        var shortcut = new TextBlock { Text = c.Shortcut ?? "", FontSize = 11, VerticalAlignment = VerticalAlignment.Center }
+        var title = new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding(nameof(Command.Title)), VerticalAlignment = VerticalAlignment.Center };
+        var shortcut = new TextBlock { [!TextBlock.TextProperty] = new ReflectionBinding(nameof(Command.Shortcut)), FontSize = 11, VerticalAlignment = VerticalAlignment.Center }
             .Themed(TextBlock.ForegroundProperty, "FgSubtleBrush");
         Grid.SetColumn(title, 1);
         Grid.SetColumn(shortcut, 2);

@@ -22,6 +22,7 @@ public partial class MainWindow : Window
         AddHandler(PointerMovedEvent, OnActivity, RoutingStrategies.Tunnel, handledEventsToo: true);
         AddHandler(PointerPressedEvent, OnActivity, RoutingStrategies.Tunnel, handledEventsToo: true);
         AddHandler(KeyDownEvent, OnActivity, RoutingStrategies.Tunnel, handledEventsToo: true);
+        AddHandler(KeyDownEvent, OnCtrlA, RoutingStrategies.Tunnel);
         // The views are still loaded here, so running agents get their pause and stop requests.
         Closing += (_, _) => _host?.Shutdown();
     }
@@ -104,6 +105,14 @@ public partial class MainWindow : Window
     {
         // The strip only reports clicks; removing a tab briefly selects nothing, which is ignored.
         if (_host != null && TabStrip.SelectedItem is MainViewModel tab) _host.SelectedWorkspace = tab;
+    }
+
+    // Not a window key binding: those run before the focused control sees the key, and a text box keeps Ctrl+A.
+    private void OnCtrlA(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.A || e.KeyModifiers != KeyModifiers.Control || FocusManager?.GetFocusedElement() is TextBox) return;
+        _host?.SelectedWorkspace.GoAgent.Execute(null);
+        e.Handled = true;
     }
 
     private void OnActivity(object? sender, RoutedEventArgs e) => _host?.NotifyUserActivity();
