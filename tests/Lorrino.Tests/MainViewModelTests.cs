@@ -112,14 +112,20 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task GatedScreenRedirectsToAccountWithTheReason()
+    public async Task GatedScreenRedirectsToAccountWithTheReasonInEveryTab()
     {
         var tab = NewTab();
+        var host = new MainWindowViewModel(tab);
         var email = await SignUpAsync(tab);
+        tab.NewWorkspaceCommand.Execute(null);
+        var other = host.SelectedWorkspace;
+        _tabs.Add(other);
         await _server.SetAccountAsync(new { email, gates = new Dictionary<string, string> { ["Runs"] = "premium" } });
 
         tab.RefreshLicenseCommand.Execute(null);
         await Wait.Until(() => tab.IsScreenLocked(MainViewModel.ViewKind.Runs));
+        other.GoRuns.Execute(null);
+        Assert.Equal(MainViewModel.ViewKind.Account, other.CurrentView);
         tab.GoRuns.Execute(null);
 
         Assert.Equal(MainViewModel.ViewKind.Account, tab.CurrentView);

@@ -177,7 +177,11 @@ public sealed partial class MainViewModel : ObservableObject
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
             if (!_shuttingDown && License?.SessionToken == token)
-                _featureGates = gates;
+            {
+                // Filled in place: the other tabs share this dictionary (ShareAccountFrom) and read the new gates too.
+                _featureGates.Clear();
+                foreach (var (feature, level) in gates) _featureGates[feature] = level;
+            }
         });
     }
 
