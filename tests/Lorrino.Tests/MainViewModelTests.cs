@@ -155,10 +155,15 @@ public sealed class MainViewModelTests : IDisposable
         var host = new MainWindowViewModel(first);
         Assert.False(first.NewWorkspaceCommand.CanExecute(null));
         await SignUpAsync(first);
+        var recent = new RecentProjectsService();
+        var saved = recent.Load();
+        recent.AddOrUpdate(saved, "projekt", _dir, "bez ROADMAP");
 
         first.NewWorkspaceCommand.Execute(null);
         var second = host.SelectedWorkspace;
         _tabs.Add(second);
+        recent.Save(saved);
+        Assert.Equal(_dir, second.RecentEntries[0].Path);
         Assert.Equal([first, second], host.Workspaces);
         Assert.Equal(first.License, second.License);
         Assert.Equal("Free", second.LicenseTierDisplay);

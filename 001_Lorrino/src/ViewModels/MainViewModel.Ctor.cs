@@ -321,6 +321,7 @@ public sealed partial class MainViewModel
         if (options.InitialLicense is { } license) License = license;
         if (options.RestoreAccount) _ = RestoreSessionAsync();
         if (options.RestoreProject) RestoreLastProject();
+        else RefreshRecentEntries(_recent.Load());
         if (options.InitializeEnvironment) _ = SetupRefreshAsync();
     }
 
