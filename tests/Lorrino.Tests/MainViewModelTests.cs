@@ -1,3 +1,5 @@
+using System.Net.Http.Json;
+using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -79,6 +81,28 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Empty(tab.MyRunners);
         Assert.Equal(MainViewModel.ViewKind.Home, tab.CurrentView);
         Assert.Null(new AuthService().LoadPersistedToken());
+    }
+
+    [AvaloniaFact]
+    public async Task AfterSignOutTheNextSignInPollsTheMachinesWorkWithItsOwnAccount()
+    {
+        var tab = NewTab();
+        await SignUpAsync(tab);
+        await Wait.Until(() => { tab.GoAccount.Execute(null); Thread.Sleep(100); return tab.MyRunners.Count == 1; });
+        tab.LogoutCommand.Execute(null);
+        await Wait.Until(() => !tab.IsAuthenticated);
+        await SignUpAsync(tab);
+        await Wait.Until(() => { tab.GoAccount.Execute(null); Thread.Sleep(100); return tab.MyRunners.Count == 1; });
+
+        // The old poll would wait out its long poll on the first account's machine before this one's work is fetched.
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", tab.License!.SessionToken);
+        var run = await (await http.PostAsJsonAsync(_server.Url + "/v1/test/assignment",
+            new { runner_id = tab.MyRunners[0].Id, agent = "claude", task = "Úkol" }, TestContext.Current.CancellationToken))
+            .Content.ReadFromJsonAsync<JsonElement>(TestContext.Current.CancellationToken);
+        var url = _server.Url + "/v1/test/runs/" + run.GetProperty("id").GetString();
+        // No project is open, so the tab takes the run and fails it.
+        await Wait.Until(() => http.GetFromJsonAsync<JsonElement>(url).Result.GetProperty("status").GetString() == "failed", 10_000);
     }
 
     [AvaloniaFact]

@@ -49,7 +49,7 @@ public sealed class DispatchService : IDisposable
     {
         public readonly HttpClient Http = BackendHttp.CreateClient();
         public readonly List<DispatchService> Sessions = [];
-        public readonly CancellationTokenSource Stop = new();
+        public CancellationTokenSource Stop = new();
         public readonly string BaseUrl = BackendHttp.Url;
         public volatile string? Token;
         public long? Id;
@@ -113,6 +113,17 @@ public sealed class DispatchService : IDisposable
             _machine.Poll = Task.Run(() => PollAsync(_machine.Stop.Token));
         }
         _ = Task.Run(ResendLeftoverQueuesAsync);
+    }
+
+    /// <summary>Sign-out: the machine's work poll stops and its token is dropped; the next RegisterAsync starts a new poll.</summary>
+    public void Unregister()
+    {
+        lock (_machine.Sessions)
+        {
+            _machine.Stop.Cancel();
+            _machine.Stop = new CancellationTokenSource();
+            (_machine.Token, _machine.Id, _machine.Poll) = (null, null, null);
+        }
     }
 
     public async Task<string?> StartRunAsync(string task, string agentKey, string? model, int maxRounds, string workDir)

@@ -21,6 +21,8 @@ public sealed partial class MainViewModel
     private async Task LogoutAsync()
     {
         var email = License?.Email;
+        // The work poll stops before its token is revoked, so it reports no refusal afterwards.
+        _dispatch.Unregister();
         if (License?.SessionToken is { } token) await _authService.LogoutAsync(token);
         _accountTimer.Stop();
         License = null;
