@@ -97,7 +97,7 @@ public sealed class ScreenViewsBTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void McpToggleSwitchesAServerOff()
+    public void McpToggleSwitchesAServerOffAndReportsABrokenConfig()
     {
         var project = Directory.CreateDirectory(Path.Combine(_dir, "mcp")).FullName;
         var config = Path.Combine(project, ".mcp.json");
@@ -117,6 +117,11 @@ public sealed class ScreenViewsBTests : IDisposable
         Assert.False(_vm.McpServers.Single(s => s.Name == "docs").IsEnabled);
         Assert.True(Shows("OFF"));
         Assert.False(Shows("ON"));
+
+        File.WriteAllText(config, """{ "mcpServers": """);
+        Click(Row().Children.OfType<Button>().Single());
+        Dispatcher.UIThread.RunJobs();
+        Assert.StartsWith("MCP nebylo změněno: ", _vm.StatusMessage);
     }
 
     [AvaloniaFact]

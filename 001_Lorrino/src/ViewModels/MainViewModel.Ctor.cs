@@ -310,7 +310,11 @@ public sealed partial class MainViewModel
         ToggleMcpServerCommand = new RelayCommand(p =>
         {
             if (p is not Models.McpServer server) return;
-            _mcpService.SetEnabled(server, !server.IsEnabled);
+            try { _mcpService.SetEnabled(server, !server.IsEnabled); }
+            catch (Exception ex) when (ex is System.Text.Json.JsonException or IOException or UnauthorizedAccessException)
+            {
+                StatusMessage = "MCP nebylo změněno: " + ex.Message;
+            }
             RefreshMcpServers();
         });
         ApiSendCommand = new RelayCommand(async () => await SendApiRequestAsync(), () => !ApiRunning);
