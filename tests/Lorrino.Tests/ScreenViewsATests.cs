@@ -94,4 +94,68 @@ public sealed class ScreenViewsATests : IDisposable
         Assert.True(box.IsChecked);
         Assert.Equal("Celkem: 4/5 plánů hotových (80%)", _tab.PlansOverallProgress);
     }
+
+    private void Click(Button button)
+    {
+        button.BringIntoView();
+        _window.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Dispatcher.UIThread.RunJobs();
+        var centre = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), _window)!.Value;
+        _window.MouseDown(centre, MouseButton.Left);
+        _window.MouseUp(centre, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static Button Shown(Control view, string content) =>
+        view.GetVisualDescendants().OfType<Button>().Single(b => b.IsEffectivelyVisible && Equals(b.Content, content));
+
+    [AvaloniaFact]
+    public void HomeShowsTheDetectedFolderWithItsActionAndOffersGitInitAndConversion()
+    {
+        var code = Directory.CreateDirectory(Path.Combine(_project.Temp, "kod")).FullName;
+        File.WriteAllText(Path.Combine(code, "main.py"), "print('ahoj')\n");
+        var view = Show(new HomeView());
+
+        _tab.RunSmartDetection(code);
+        Dispatcher.UIThread.RunJobs();
+
+        var texts = view.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains("kod", texts);
+        Assert.Contains("Existující kód bez GSD", texts);
+        Assert.Same(_tab.InitGit, Shown(view, "Inicializovat git").Command);
+        Assert.Same(_tab.ConvertToGsd, Shown(view, "Převést na GSD").Command);
+        Shown(view, "Onboardovat projekt").Command!.Execute(null);
+        Assert.Equal(MainViewModel.ViewKind.Onboarding, _tab.CurrentView);
+    }
+
+    [AvaloniaFact]
+    public void DismissingARecoveredRunRemovesItForGood()
+    {
+        var journal = Path.Combine(_project.Temp, "recovery");
+        var recovery = new RunRecoveryService(journal);
+        var run = recovery.Begin(new RecoverableRun { Kind = "agent", AgentKey = "claude", Command = "claude", Task = "Dopiš testy", WorkingDirectory = _project.Root });
+        recovery.Interrupt(run.Id);
+        _tab.RefreshRecovery.Execute(null);
+        var view = Show(new HomeView());
+
+        Click(Shown(view, "Zahodit"));
+
+        Assert.Empty(_tab.RecoverableRuns);
+        Assert.Empty(new RunRecoveryService(journal).ListRecoverable());
+    }
+
+    [AvaloniaFact]
+    public void WizardStepTwoStartsTheAgentWhereStepOneInstalled()
+    {
+        var target = Directory.CreateDirectory(Path.Combine(_project.Temp, "novy")).FullName;
+        _tab.Config.TargetPath = target;
+        _tab.Config.ProjectName = "Aplikace";
+
+        _tab.LaunchClaudeNewProject.Execute(null);
+
+        Assert.Equal(target, _tab.CurrentProject?.RootPath);
+        Assert.False(Directory.Exists(Path.Combine(target, "Aplikace")));
+    }
 }

@@ -177,11 +177,9 @@ public sealed partial class MainViewModel
             if (await FolderPickerService.PickFolderAsync("Vyber cílovou složku projektu") is { } path) Config.TargetPath = path;
         });
         RunNewProject = new RelayCommand(async () => await RunNewProjectAsync(), () => !CliRunning && !_cli.IsRunning);
-        LaunchClaudeNewProject = new RelayCommand(() =>
-        {
-            var dir = string.IsNullOrWhiteSpace(Config.ProjectName) ? Config.TargetPath : Path.Combine(Config.TargetPath, Config.ProjectName);
-            StartAgentAt(dir, ConvertAgentKey, WizardSelectedModel, "/gsd-new-project");
-        }, () => CanLaunchAgentWorkflow);
+        // Step 2 starts where step 1 (RunNewProject) installed GSD Core.
+        LaunchClaudeNewProject = new RelayCommand(() => StartAgentAt(Config.TargetPath, ConvertAgentKey, WizardSelectedModel, "/gsd-new-project"),
+            () => CanLaunchAgentWorkflow);
         BrowseProjectPath = new RelayCommand(async () =>
         {
             if (await FolderPickerService.PickFolderAsync("Vyber složku projektu") is not { } path) return;
