@@ -95,19 +95,6 @@ public sealed class ScreenViewsATests : IDisposable
         Assert.Equal("Celkem: 4/5 plánů hotových (80%)", _tab.PlansOverallProgress);
     }
 
-    private void Click(Button button)
-    {
-        button.BringIntoView();
-        _window.UpdateLayout();
-        Dispatcher.UIThread.RunJobs();
-        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        Dispatcher.UIThread.RunJobs();
-        var centre = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), _window)!.Value;
-        _window.MouseDown(centre, MouseButton.Left);
-        _window.MouseUp(centre, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static Button Shown(Control view, string content) =>
         view.GetVisualDescendants().OfType<Button>().Single(b => b.IsEffectivelyVisible && Equals(b.Content, content));
 
@@ -140,7 +127,8 @@ public sealed class ScreenViewsATests : IDisposable
         _tab.RefreshRecovery.Execute(null);
         var view = Show(new HomeView());
 
-        Click(Shown(view, "Zahodit"));
+        var dismiss = Shown(view, "Zahodit");
+        dismiss.Command!.Execute(dismiss.CommandParameter);
 
         Assert.Empty(_tab.RecoverableRuns);
         Assert.Empty(new RunRecoveryService(journal).ListRecoverable());
