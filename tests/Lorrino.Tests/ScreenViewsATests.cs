@@ -74,6 +74,23 @@ public sealed class ScreenViewsATests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AgentScreenShowsTheSessionStatCardsAndAClaudeRunSetsThemToZero()
+    {
+        var view = Show(new AgentView());
+        string[] Cards() => [.. view.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("stat"))
+            .Select(b => string.Join(" ", b.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)))];
+        Assert.Equal(["Zprávy —", "Tokeny —", "Nástroje —"], Cards());
+
+        view.FindControl<ComboBox>("AgentPresetSelector")!.SelectedItem = "Claude Code";
+        _tab.AgentStart.Execute(null);
+        await Until(() => _tab.AgentIsRunning);
+        Assert.Equal(["Zprávy 0", "Tokeny 0", "Nástroje 0"], Cards());
+
+        _tab.AgentStop.Execute(null);
+        await Until(() => !_tab.AgentIsRunning);
+    }
+
+    [AvaloniaFact]
     public async Task PlansScreenListsThePhasesAndTickingAPlanWritesTheRoadmap()
     {
         _tab.GoPlans.Execute(null);
