@@ -341,6 +341,9 @@ def changed(run):
 
 
 def set_status(run, status, rounds=0, error=""):
+    # Only a new status raises the revision: a round's progress leaves a stop or abort the user sends valid.
+    if status != run["status"]:
+        run["revision"] += 1
     run["status"] = status
     run["rounds_run"] = max(run["rounds_run"], rounds)
     run["log"].append("status:" + status)
@@ -351,7 +354,7 @@ def set_status(run, status, rounds=0, error=""):
         run["abort_reason"] = error or run["abort_reason"]
     else:
         run["ended_at"] = None
-    changed(run)
+    STATE.notify_all()
 
 
 def sweep(account):

@@ -219,6 +219,21 @@ public sealed class DispatchTests : IDisposable
     }
 
     [Fact]
+    public async Task StopSentRoundsAfterTheListLoadedIsQueuedForTheRun()
+    {
+        var token = await SignUpAsync();
+        using var dispatch = await RegisteredAsync(token);
+        var runId = await dispatch.StartRunAsync("Práce", "claude", null, 0, _work);
+        await dispatch.ReportStatusAsync("running", 1);
+        var seen = Assert.Single(await dispatch.ListRunsAsync(token, "active", 50));
+        await dispatch.ReportStatusAsync("running", 2);
+        await dispatch.ReportStatusAsync("running", 3);
+
+        Assert.Null(await dispatch.SendRunCommandAsync(token, seen.Id, "stop", seen.Revision));
+        Assert.Equal("stop", (await RecordAsync(token, runId!)).GetProperty("commands")[0].GetProperty("kind").GetString());
+    }
+
+    [Fact]
     public async Task AnAssignmentABusyTabDeclinesGoesToTheNextTabAndTheLicencesRunLimitHolds()
     {
         var token = await SignUpAsync();
