@@ -173,6 +173,27 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task StopAndAStaleAbortOnTheRunsScreenShowTheirResultAfterTheListIsRefreshed()
+    {
+        var tab = NewTab();
+        await SignUpAsync(tab);
+        using var machine = new DispatchService();
+        await machine.RegisterAsync(tab.License!.SessionToken, "dilna");
+        await machine.StartRunAsync("Úkol", "claude", null, 0, _dir);
+        tab.GoRuns.Execute(null);
+        await Wait.Until(() => tab.Runs.Count == 1);
+
+        var card = tab.Runs[0];
+        tab.RunStop.Execute(card);
+        await Wait.Until(() => tab.Runs[0] != card && tab.RunsStatus == "Pokyn odeslán — stroj běh zastaví, jakmile si ho vyzvedne.");
+
+        card = tab.Runs[0];
+        await machine.ReportStatusAsync("completed");
+        tab.RunAbort.Execute(card);
+        await Wait.Until(() => tab.Runs[0] != card && tab.RunsStatus == "Běh se mezitím změnil. Obnov seznam a zkus to znovu.");
+    }
+
+    [AvaloniaFact]
     public async Task NewWorkspaceSharesTheAccountAndClosesAgain()
     {
         var first = NewTab();

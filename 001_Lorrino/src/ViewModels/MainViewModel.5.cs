@@ -65,9 +65,8 @@ public sealed partial class MainViewModel : ObservableObject
         try
         {
             var runs = await _dispatch.ListRunsAsync(token, RunsShowActiveOnly ? "active" : "", 50).ConfigureAwait(true);
-            // The list is refilled on the UI thread. RunsLoading, however, is cleared in finally,
-            // which can happen before this posted update runs.
-            Dispatcher.UIThread.Post(() =>
+            // The list is refilled on the UI thread.
+            await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 Runs.Clear();
                 foreach (var r in runs) Runs.Add(new RunViewModel(r, _dispatch.MachineId));
