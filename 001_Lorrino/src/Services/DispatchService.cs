@@ -110,7 +110,9 @@ public sealed class DispatchService : IDisposable
             _machine.Token = sessionToken;
             _machine.Id = document.RootElement.GetProperty("id").GetInt64();
             if (_machine.Poll != null) return;
-            _machine.Poll = Task.Run(() => PollAsync(_machine.Stop.Token));
+            // Taken here: Unregister may replace Stop before the poll starts running.
+            var stop = _machine.Stop.Token;
+            _machine.Poll = Task.Run(() => PollAsync(stop));
         }
         _ = Task.Run(ResendLeftoverQueuesAsync);
     }
