@@ -87,12 +87,13 @@ public sealed class MainViewModelTests : IDisposable
     public async Task AfterSignOutTheNextSignInPollsTheMachinesWorkWithItsOwnAccount()
     {
         var tab = NewTab();
+        Task MachineListedAsync() => Wait.Until(() => { tab.GoAccount.Execute(null); Thread.Sleep(100); return tab.MyRunners.Count == 1; });
         await SignUpAsync(tab);
-        await Wait.Until(() => { tab.GoAccount.Execute(null); Thread.Sleep(100); return tab.MyRunners.Count == 1; });
+        await MachineListedAsync();
         tab.LogoutCommand.Execute(null);
         await Wait.Until(() => !tab.IsAuthenticated);
         await SignUpAsync(tab);
-        await Wait.Until(() => { tab.GoAccount.Execute(null); Thread.Sleep(100); return tab.MyRunners.Count == 1; });
+        await MachineListedAsync();
 
         // The old poll would wait out its long poll on the first account's machine before this one's work is fetched.
         using var http = new HttpClient();
