@@ -118,10 +118,13 @@ public sealed class ScreenViewsBTests : IDisposable
         Assert.True(Shows("OFF"));
         Assert.False(Shows("ON"));
 
-        File.WriteAllText(config, """{ "mcpServers": """);
+        // Valid JSON that repeats a server name is as unreadable as a broken file.
+        File.WriteAllText(config, """{ "mcpServers": { "docs": { "command": "npx" }, "docs": { "command": "uvx" } } }""");
         Click(Row().Children.OfType<Button>().Single());
         Dispatcher.UIThread.RunJobs();
         Assert.StartsWith("MCP nebylo změněno: ", _vm.StatusMessage);
+        _vm.GoMcp.Execute(null);
+        Assert.DoesNotContain(_vm.McpServers, s => s.Name == "docs");
     }
 
     [AvaloniaFact]

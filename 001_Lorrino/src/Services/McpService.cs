@@ -11,7 +11,7 @@ namespace Lorrino.Services;
 public sealed class McpService
 {
     private const string ConfigName = "claude_desktop_config.json";
-    private static readonly JsonDocumentOptions ReadOptions = new() { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip };
+    private static readonly JsonDocumentOptions ReadOptions = new() { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip, AllowDuplicateProperties = false };
 
     public IEnumerable<McpServer> LoadServers(string? projectRoot)
     {
