@@ -151,6 +151,8 @@ public sealed class MainViewModelTests : IDisposable
         await Wait.Until(() => tab.IsScreenLocked(MainViewModel.ViewKind.Runs));
         other.GoRuns.Execute(null);
         Assert.Equal(MainViewModel.ViewKind.Account, other.CurrentView);
+        // Landing on Account loads its limits and prices, as opening Účet does.
+        await Wait.Until(() => other.MyPlanSummary != "" && other.AccountPrices!.MonthlyText != "—");
         tab.GoRuns.Execute(null);
 
         Assert.Equal(MainViewModel.ViewKind.Account, tab.CurrentView);

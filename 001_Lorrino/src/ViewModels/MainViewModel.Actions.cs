@@ -7,11 +7,12 @@ namespace Lorrino.ViewModels;
 /// <summary>The command handlers the other pieces declare commands for but do not hold.</summary>
 public sealed partial class MainViewModel
 {
-    /// <summary>A screen that is locked lands on Account (CurrentView), and then its data is not loaded.</summary>
+    /// <summary>A screen that is locked lands on Account (CurrentView), which then loads as opening Účet does.</summary>
     private RelayCommand Go(ViewKind kind, Action? load = null) => new(() =>
     {
         CurrentView = kind;
         if (CurrentView == kind) load?.Invoke();
+        else GoAccount.Execute(null);
     });
 
     private string? ProjectRoot() => CurrentProject?.RootPath ?? (string.IsNullOrWhiteSpace(SelectedProjectPath) ? null : SelectedProjectPath);
