@@ -297,7 +297,7 @@ public sealed class DispatchTests : IDisposable
     }
 
     [Fact]
-    public async Task BridgeKeepsForwardingAfterAStatusFileWithANonStringStatus()
+    public async Task BridgeKeepsForwardingAfterAStatusFileWithANonStringStatusAndARoundThatIsNull()
     {
         var token = await SignUpAsync();
         using var dispatch = await RegisteredAsync(token);
@@ -305,12 +305,28 @@ public sealed class DispatchTests : IDisposable
         var control = Path.Combine(_work, ".lh-harness", "runs", runId!, "control");
         Directory.CreateDirectory(control);
         File.WriteAllText(Path.Combine(control, "status.json"), """{"status": 3}""");
+        var events = Directory.CreateDirectory(Path.Combine(_work, ".lh-harness", "runs", runId!, "lh_harness", "role_orchestration")).FullName;
+        File.WriteAllText(Path.Combine(events, "events.jsonl"), """{"event": "round_started", "round": null}""" + "\n");
         using var bridge = new LongHorizonBridgeService(_work, runId!, dispatch);
         bridge.Start();
         await Task.Delay(1_500, Ct);
 
-        File.WriteAllText(Path.Combine(control, "status.json"), """{"status": "running", "rounds_run": 2}""");
+        File.WriteAllText(Path.Combine(control, "status.json"), """{"status": "running", "round": null, "rounds_run": 2}""");
 
         await UntilAsync(() => dispatch.ListRunsAsync(token, "", 50), runs => runs is [{ Status: "running", RoundsRun: 2 }]);
+        Assert.Equal(["round_started"], Kinds(await UntilAsync(() => RecordAsync(token, runId!), r => r.GetProperty("events").GetArrayLength() > 0)));
+    }
+
+    [Fact]
+    public void QueueKeepsItsEventsWhenItsFileCannotBeReadWhileMarkingThemSent()
+    {
+        var queue = new RunEventQueue("r_locked", _work);
+        queue.Enqueue("round_started");
+        queue.Enqueue("round_completed");
+
+        using (new FileStream(Path.Combine(_work, "r_locked.jsonl"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => queue.MarkSent([1]));
+
+        Assert.Equal([1L, 2L], queue.Pending().Select(e => e.Seq));
     }
 }

@@ -107,6 +107,26 @@ public sealed class MainViewModelTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task AnAssignedRunWhoseStartIsRefusedIsFailedAndTheTabIsFreeAgain()
+    {
+        var tab = NewTab();
+        await SignUpAsync(tab);
+        tab.SelectedProjectPath = _dir;
+        await Wait.Until(() => { tab.GoAccount.Execute(null); Thread.Sleep(100); return tab.MyRunners.Count == 1; });
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", tab.License!.SessionToken);
+
+        // No agent screen is open, so the harness start is refused after it was taken.
+        var run = await (await http.PostAsJsonAsync(_server.Url + "/v1/test/assignment",
+            new { runner_id = tab.MyRunners[0].Id, agent = "lh-harness", task = "Úkol" }, TestContext.Current.CancellationToken))
+            .Content.ReadFromJsonAsync<JsonElement>(TestContext.Current.CancellationToken);
+        var url = _server.Url + "/v1/test/runs/" + run.GetProperty("id").GetString();
+
+        await Wait.Until(() => http.GetFromJsonAsync<JsonElement>(url).Result.GetProperty("status").GetString() == "failed", 10_000);
+        Assert.False(tab.IsProjectLocked);
+    }
+
+    [AvaloniaFact]
     public async Task StoredSessionSignsInAtStart()
     {
         var email = await SignUpAsync(NewTab());

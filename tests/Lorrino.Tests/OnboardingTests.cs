@@ -1,4 +1,5 @@
 using Avalonia.Headless.XUnit;
+using Lorrino.Services;
 using Lorrino.ViewModels;
 
 namespace Lorrino.Tests;
@@ -36,5 +37,17 @@ public sealed class OnboardingTests : IDisposable
         foreach (var written in new[] { "codebase/MAP.md", "ROADMAP.md", "STATE.md", "onboarding/DOCS.md", "onboarding/HEALTH.md", "onboarding/SUMMARY.md" })
             Assert.True(File.Exists(Path.Combine(planning, written)), written);
         Assert.Contains("Python", File.ReadAllText(Path.Combine(planning, "codebase", "MAP.md")));
+    }
+
+    [Fact]
+    public async Task EnvFileInAGitProjectWithoutAnyGitignoreIsACriticalIssue()
+    {
+        Directory.CreateDirectory(Path.Combine(_root, ".git"));
+        File.WriteAllText(Path.Combine(_root, ".env"), "API_KEY=abc\n");
+        var service = new OnboardingService();
+
+        var report = await service.HealthCheckAsync(_root, await service.MapCodebaseAsync(_root, TestContext.Current.CancellationToken), TestContext.Current.CancellationToken);
+
+        Assert.Contains(report.Critical, issue => issue.Title == ".env není v .gitignore");
     }
 }

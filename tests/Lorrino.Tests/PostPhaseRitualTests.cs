@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Lorrino.Services;
 using static Lorrino.Services.PostPhaseRitualService;
 
@@ -66,6 +67,21 @@ public sealed class PostPhaseRitualTests : IDisposable
         Assert.Contains(output, l => l.StartsWith("echo: /gsd-extract-learnings 1"));
         Assert.Contains(output, l => l.StartsWith("echo: /gsd-mempalace-capture .planning/phases/01-setup/01-01-SUMMARY.md"));
         Assert.Contains("Post-phase ritual — Phase 01: hotovo", File.ReadAllText(Path.Combine(root, ".planning", "STATE.md")));
+    }
+
+    [AvaloniaFact]
+    public async Task ScreenShowsSuccessOnceTheRitualEndsUnblocked()
+    {
+        var vm = new Lorrino.ViewModels.PostPhaseRitualViewModel(new PostPhaseRitualService());
+        vm.PrepareForPhase(Project(), 1, "Fáze 01", "Setup");
+        vm.SetAgents([new Lorrino.ViewModels.AgentOption("claude", "Claude Code", "claude", "QuotedArg", "", true)], null);
+        var shown = false;
+        vm.PropertyChanged += (_, e) => shown |= e.PropertyName == nameof(vm.IsCompleteAndNotBlocked) && vm.IsCompleteAndNotBlocked;
+
+        vm.StartRitual.Execute(null);
+        await Wait.Until(() => vm.IsComplete && !vm.IsRunning);
+
+        Assert.True(shown, vm.OutputLog);
     }
 
     [Fact]

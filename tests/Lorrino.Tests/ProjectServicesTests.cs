@@ -79,6 +79,19 @@ public class ProjectServicesTests
     }
 
     [Fact]
+    public void NewStepReplacesAStepThatSpansTwoLines()
+    {
+        using var sample = new SampleProject();
+        var state = Path.Combine(sample.Planning, "GUIDED.md");
+        File.WriteAllText(state, "# State\n\n## Current Step\nReady for\nexecution\n\n## Timeline\n- 2026-07-20 20:37 — start\n");
+
+        Assert.True(new StateWriterService().SetCurrentStep(state, "Verify"));
+
+        var read = StateParser.Parse(state)!;
+        Assert.Equal(("Verify", "start"), (read.CurrentStep, read.Timeline.Single().Text));
+    }
+
+    [Fact]
     public void TickedPlanInRoadmapReadsBackDone()
     {
         using var sample = new SampleProject();

@@ -54,6 +54,11 @@ public class PromptsEvalsTests : IDisposable
         Assert.Equal(("golden", "1.2k"), (vm.Datasets[0].Name, vm.Datasets[0].Count));
         Assert.Equal("90.0 %", vm.Accuracy);
         Assert.Equal("45 ✓ / 5 ✗", vm.AccuracyDelta);
+
+        // A report with bars and datasets but no suite is shown without accuracy.
+        File.WriteAllText(Path.Combine(dir, "a.json"), """{"bars":[{"height":80}],"datasets":[{"name":"golden","count":"3"}]}""");
+        vm.LoadEvals(_root);
+        Assert.Equal((0, 1, 1, "—"), (vm.Suites.Count, vm.Bars.Count, vm.Datasets.Count, vm.Accuracy));
     }
 
     [Fact]

@@ -13,7 +13,11 @@ public sealed class TestsServiceTests : IDisposable
     public async Task TestCommandIsDetectedAndRunWithPassedAndFailedCounts()
     {
         File.WriteAllText(Path.Combine(_root, "package.json"), """{ "name": "demo", "scripts": { "test": "node check.js" } }""");
-        File.WriteAllText(Path.Combine(_root, "check.js"), "console.log('Passed: 3'); console.log('Failed: 1'); process.exit(1);");
+        // Both streams at once: their lines arrive on two threads.
+        File.WriteAllText(Path.Combine(_root, "check.js"), """
+            for (let i = 0; i < 20000; i++) { process.stdout.write(`out ${i}\n`); process.stderr.write(`err ${i}\n`); }
+            console.log('Passed: 3'); console.log('Failed: 1'); process.exitCode = 1;
+            """);
         var tests = new TestsService();
         var streamed = new List<string>();
 
@@ -22,6 +26,7 @@ public sealed class TestsServiceTests : IDisposable
 
         Assert.Equal((3, 1, 4, false), (result.Passed, result.Failed, result.Total, result.Success));
         Assert.Contains("Passed: 3", streamed);
+        Assert.Equal(40000, result.Output.Split('\n').Count(l => l.StartsWith("out ") || l.StartsWith("err ")));
         Assert.EndsWith("s", result.Duration);
     }
 

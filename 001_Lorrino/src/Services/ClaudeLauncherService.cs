@@ -148,13 +148,11 @@ public sealed class ClaudeLauncherService
                 var resumePath = Path.Combine(targetPath, ".planning", ".resume-prompt.txt");
                 Directory.CreateDirectory(Path.GetDirectoryName(resumePath)!);
                 File.WriteAllText(resumePath, prompt);
+                // Replaced only once the file is written. Codex receives it as $gsd-resume-work
+                // through AdaptPrompt.
+                prompt = "/gsd-resume-work";
             }
             catch { /* best effort — still forward the prompt below */ }
-
-            // This replacement happens even if writing the file failed, so the agent then gets the
-            // command without the saved prompt. Codex receives it as $gsd-resume-work through
-            // AdaptPrompt.
-            prompt = "/gsd-resume-work";
         }
 
         // Launch straight into the coding agent with its prompt — no shell wrapper or

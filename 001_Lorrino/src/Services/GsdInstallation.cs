@@ -41,7 +41,7 @@ internal static class GsdInstallation
             // KILO_CONFIG and OPENCODE_CONFIG point at a file, so its parent directory is
             // returned; otherwise XDG_CONFIG_HOME or ~/.config plus the slug.
             return !string.IsNullOrWhiteSpace(value2) ? Path.GetDirectoryName(ExpandHome(value2, home))!
-                : Path.Combine(ExpandHome(env("XDG_CONFIG_HOME") ?? Path.Combine(home, ".config"), home), slug);
+                : Path.Combine(ExpandHome(env("XDG_CONFIG_HOME") is { Length: > 0 } xdgHome ? xdgHome : Path.Combine(home, ".config"), home), slug);
         }
         if (slug == "kimi")
         {

@@ -39,7 +39,7 @@ internal static class HermesGsdIntegration
         }
 
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        AtomicFile.WriteAllText(path, content);
+        if (!AtomicFile.WriteAllText(path, content)) throw new IOException("Soubor se nepodařilo zapsat: " + path);
         return true;
     }
 

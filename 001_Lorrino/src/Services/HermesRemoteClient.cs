@@ -73,7 +73,8 @@ public sealed class HermesRemoteClient
             var json = line[5..].Trim();
             // Stops at the end-of-stream sentinel even if the connection stays open.
             if (json == "[DONE]") break;
-            // Malformed JSON lines are ignored, and the partial reply built so far is kept.
+            // Malformed JSON lines, and events without choices[0].delta such as an error or a usage
+            // chunk, are ignored, and the partial reply built so far is kept.
             try
             {
                 using var document = JsonDocument.Parse(json);
@@ -84,7 +85,7 @@ public sealed class HermesRemoteClient
                 if (delta.TryGetProperty("content", out var content))
                     result.Append(content.GetString());
             }
-            catch (JsonException)
+            catch (Exception ex) when (ex is JsonException or KeyNotFoundException or IndexOutOfRangeException or InvalidOperationException)
             {
             }
         }

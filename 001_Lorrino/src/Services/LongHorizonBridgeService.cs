@@ -285,7 +285,8 @@ public sealed class LongHorizonBridgeService : IDisposable
             var kind = isObject && root.TryGetProperty("event", out var eventElement) && eventElement.ValueKind == JsonValueKind.String
                 ? eventElement.GetString() ?? "longhorizon_event"
                 : "longhorizon_event";
-            int? round = isObject && root.TryGetProperty("round", out var roundElement) && roundElement.TryGetInt32(out var parsed)
+            int? round = isObject && root.TryGetProperty("round", out var roundElement)
+                && roundElement.ValueKind == JsonValueKind.Number && roundElement.TryGetInt32(out var parsed)
                 ? parsed
                 : null;
             into.Add(new HarnessEvent(kind, root, round));
@@ -367,7 +368,7 @@ public sealed class LongHorizonBridgeService : IDisposable
         // including rounds already seen in events.
         foreach (var property in new[] { "rounds_run", "round", "current_round" })
         {
-            if (root.TryGetProperty(property, out var value) && value.TryGetInt32(out var parsed))
+            if (root.TryGetProperty(property, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var parsed))
             {
                 rounds = Math.Max(rounds, parsed);
             }

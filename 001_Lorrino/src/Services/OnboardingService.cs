@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Lorrino.Services;
 
@@ -86,9 +87,8 @@ public sealed class OnboardingService
         while (stack.Count > 0)
         {
             var current = stack.Pop();
-            // The root folder is also checked against this list. A project whose root folder is
-            // named, for example, "build" or "packages" yields no files at all.
-            if (ignoreDirs.Contains(current.Name)) continue;
+            // The root folder itself is scanned whatever its name, e.g. a project called "build".
+            if (current != dirInfo && ignoreDirs.Contains(current.Name)) continue;
 
             DirectoryInfo[] subDirs;
             // Subdirectories are queued before the files are read. If GetFiles then fails, the
@@ -439,10 +439,10 @@ public sealed class OnboardingService
         }
         var allContent = sb.ToString();
 
-        // Each integration is a case-insensitive substring match over the combined text. Short
-        // keywords match inside longer words, and each integration is added at most once.
-        if (allContent.Contains("ares", StringComparison.OrdinalIgnoreCase)) map.Integrations.Add("ARES");
-        if (allContent.Contains("vies", StringComparison.OrdinalIgnoreCase)) map.Integrations.Add("VIES");
+        // Each integration is a case-insensitive substring match over the combined text; ARES and
+        // VIES must stand as whole words (not "declares", "movies"). Each is added at most once.
+        if (Regex.IsMatch(allContent, @"\bares\b", RegexOptions.IgnoreCase)) map.Integrations.Add("ARES");
+        if (Regex.IsMatch(allContent, @"\bvies\b", RegexOptions.IgnoreCase)) map.Integrations.Add("VIES");
         if (allContent.Contains("gemini", StringComparison.OrdinalIgnoreCase)) map.Integrations.Add("Gemini AI");
         if (allContent.Contains("moneta", StringComparison.OrdinalIgnoreCase)) map.Integrations.Add("Moneta bank");
         if (allContent.Contains("smtp", StringComparison.OrdinalIgnoreCase) || allContent.Contains("mailer", StringComparison.OrdinalIgnoreCase)) map.Integrations.Add("SMTP");
@@ -592,6 +592,7 @@ public sealed class OnboardingService
             // ADRs
             var adrDir = Path.Combine(projectPath, "docs", "adr");
             if (!Directory.Exists(adrDir)) adrDir = Path.Combine(projectPath, "adr");
+            if (!Directory.Exists(adrDir)) adrDir = Path.Combine(projectPath, "docs", "decisions");
             if (Directory.Exists(adrDir))
             {
                 result.AdrFiles = Directory.GetFiles(adrDir, "*.md", SearchOption.AllDirectories).ToList();
@@ -706,18 +707,16 @@ public sealed class OnboardingService
         if (map.HasGit && File.Exists(Path.Combine(root, ".env")))
         {
             var gitignore = Path.Combine(root, ".gitignore");
-            if (File.Exists(gitignore))
+            // Without a .gitignore nothing is ignored, so .env is reported as well.
+            var content = File.Exists(gitignore) ? File.ReadAllText(gitignore) : "";
+            if (!content.Contains(".env", StringComparison.OrdinalIgnoreCase))
             {
-                var content = File.ReadAllText(gitignore);
-                if (!content.Contains(".env", StringComparison.OrdinalIgnoreCase))
+                report.Critical.Add(new HealthIssue
                 {
-                    report.Critical.Add(new HealthIssue
-                    {
-                        Title = ".env není v .gitignore",
-                        Description = "Soubor .env existuje a není v .gitignore — risk leaku secrets do gitu.",
-                        Solution = "Přidej .env do .gitignore.",
-                    });
-                }
+                    Title = ".env není v .gitignore",
+                    Description = "Soubor .env existuje a není v .gitignore — risk leaku secrets do gitu.",
+                    Solution = "Přidej .env do .gitignore.",
+                });
             }
         }
     }
@@ -739,9 +738,9 @@ public sealed class OnboardingService
 
         if (!hasTestDir && map.Languages.Contains("C#"))
         {
-            // Paths that contain "bin" or "obj" anywhere, even inside another word, are excluded.
+            // Files under a "bin" or "obj" folder inside the project are excluded.
             hasTestDir = Directory.GetFiles(root, "*Test*.cs", SearchOption.AllDirectories)
-                .Any(p => !p.Contains("bin") && !p.Contains("obj"));
+                .Any(p => !Path.GetRelativePath(root, p).Split(Path.DirectorySeparatorChar).Any(d => d is "bin" or "obj"));
         }
 
         if (!hasTestDir)

@@ -29,14 +29,12 @@ namespace Lorrino.Services
                 {
                     // A checkbox before the first heading never matches, because inPhase is still
                     // null.
-                    inPhase = line; // Keep track of the current phase we are in
+                    inPhase = phaseMatch.Groups[2].Value.Trim(); // Keep track of the current phase we are in
                     continue;
                 }
 
-                // Phase matching is a case-insensitive substring test on the whole heading line.
-                // So phaseName "1" also matches headings for phases 10 and 11, and the first of
-                // them wins.
-                if (inPhase != null && inPhase.Contains(phaseName, StringComparison.OrdinalIgnoreCase))
+                // The phase is matched by its whole name, ignoring case, as PlanningReaderService reads it.
+                if (inPhase != null && inPhase.Equals(phaseName, StringComparison.OrdinalIgnoreCase))
                 {
                     var checkboxMatch = checkboxRegex.Match(line);
                     if (checkboxMatch.Success)

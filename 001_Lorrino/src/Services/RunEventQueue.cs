@@ -36,8 +36,8 @@ namespace Lorrino.Services
             Directory.CreateDirectory(dir);
             _path = Path.Combine(dir, SafeFileName(runId) + ".jsonl");
             // The sequence resumes after the highest seq already on disk, so seqs stay increasing
-            // across restarts. An empty or missing file starts at 1.
-            _lastSeq = ReadAll().Select(e => e.Seq).DefaultIfEmpty(0L).Max();
+            // across restarts. An empty or missing file starts at 1; an unreadable one throws.
+            _lastSeq = ReadAll(strict: true).Select(e => e.Seq).DefaultIfEmpty(0L).Max();
         }
 
         /// <summary>Append nové události. Payload jakýkoli objekt, serializuje se do JSON.</summary>
@@ -69,8 +69,9 @@ namespace Lorrino.Services
             if (done.Count == 0) return;
             lock (_gate)
             {
-                // Přepiš celý soubor s aktualizovaným sent flagem.
-                var all = ReadAll().Select(e => done.Contains(e.Seq) ? e with { Sent = true } : e)
+                // Přepiš celý soubor s aktualizovaným sent flagem. A read error throws here instead
+                // of rewriting the file empty.
+                var all = ReadAll(strict: true).Select(e => done.Contains(e.Seq) ? e with { Sent = true } : e)
                                  .OrderBy(e => e.Seq);
                 // The whole file is rewritten atomically, so a crash mid-write cannot leave a half
                 // file. Entries not in the given set keep their flag, unknown seqs are ignored,
@@ -135,14 +136,14 @@ namespace Lorrino.Services
 
         // --- Vnitřní IO ---
 
-        private List<Entry> ReadAll()
+        private List<Entry> ReadAll(bool strict = false)
         {
             try
             {
                 if (!File.Exists(_path)) return new List<Entry>();
                 return ParseLines(File.ReadAllLines(_path));
             }
-            catch { return new List<Entry>(); }
+            catch when (!strict) { return new List<Entry>(); }
         }
 
         /// <summary>Naparsuje NDJSON řádky; soft-fail = přeskočit rozbité řádky.</summary>

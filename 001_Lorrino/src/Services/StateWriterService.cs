@@ -17,16 +17,14 @@ public sealed class StateWriterService
         if (!File.Exists(statePath)) return false;
 
         var content = File.ReadAllText(statePath);
-        // Replace whatever is now under "## Current Step" with the new step.
-        var pattern = @"(##\s+Current Step\s*\r?\n+)(.+?)(\r?\n)";
+        // Replace whatever is now under "## Current Step" with the new step: the value runs, as
+        // StateParser reads it, up to a blank line, the next "##" header or the end of the file.
+        var pattern = @"(##\s+Current Step\s*\r?\n+)(.+?)(\r?\n\r?\n|\r?\n##|\r?\n?\z)";
+        if (!Regex.IsMatch(content, pattern, RegexOptions.Singleline)) return false; // section not found
         // Every "## Current Step" header in the file is rewritten, not only the first.
         var replaced = Regex.Replace(content, pattern,
             m => m.Groups[1].Value + stepName + m.Groups[3].Value,
             RegexOptions.Singleline);
-
-        // Identical output also occurs when the new step equals the old one, which is then
-        // reported as false.
-        if (replaced == content) return false; // section not found
 
         AtomicFile.WriteAllText(statePath, replaced);
         return true;

@@ -87,7 +87,7 @@ public sealed class TestsService
         // false, so callers never see a throw.
         try
         {
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
             if (proc is null)
             {
                 result.Output = "Nepodařilo se spustit proces.";
@@ -95,12 +95,12 @@ public sealed class TestsService
             }
 
             // Stdout and stderr handlers both append to the same list, so lines are kept in
-            // arrival order across the two streams.
+            // arrival order across the two streams; they run on two threads, hence the lock.
             proc.OutputDataReceived += (_, e) =>
             {
                 if (e.Data != null)
                 {
-                    outputLines.Add(e.Data);
+                    lock (outputLines) outputLines.Add(e.Data);
                     onOutput?.Invoke(e.Data);
                 }
             };
@@ -108,7 +108,7 @@ public sealed class TestsService
             {
                 if (e.Data != null)
                 {
-                    outputLines.Add(e.Data);
+                    lock (outputLines) outputLines.Add(e.Data);
                     onOutput?.Invoke(e.Data);
                 }
             };
@@ -159,7 +159,7 @@ public sealed class TestsService
                 CreateNoWindow = true,
             };
             ProcessLauncher.SetCommand(psi, "gh", "run list --limit 10 --json name,status,conclusion,headBranch,headSha,url,createdAt");
-            var proc = Process.Start(psi);
+            using var proc = Process.Start(psi);
             if (proc is null)
                 return runs;
 

@@ -125,7 +125,11 @@ public sealed class EvalsViewModel : ObservableObject
             }
             else
             {
+                // The empty state keeps the bars and datasets just read.
+                var (datasets, bars) = (Datasets.ToList(), Bars.ToList());
                 ClearEmptyState();
+                foreach (var dataset in datasets) Datasets.Add(dataset);
+                foreach (var bar in bars) Bars.Add(bar);
             }
 
             // Overrides the suite-only status message when datasets or bars were also read, even

@@ -388,6 +388,7 @@ public sealed class GovernanceViewModel : ObservableObject
                 "ruční krok" => 75,
                 "koncept" => 50,
                 "šablona" or "neaplikovatelné" => 25,
+                "chybí" => 0,
                 _ => 50,
             };
         }

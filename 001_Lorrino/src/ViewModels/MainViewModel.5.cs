@@ -316,7 +316,10 @@ public sealed partial class MainViewModel : ObservableObject
         if (_shuttingDown || AgentIsChecking || AgentIsRunning || _agentStartQueued)
             return;
         if (!CheckWorkspaceLaunch(AgentWorkingDirectory(overrideWorkDir)))
+        {
+            FailPendingAssignment();
             return;
+        }
         AgentIsChecking = true;
         try
         {
@@ -341,10 +344,24 @@ public sealed partial class MainViewModel : ObservableObject
         }
         finally
         {
+            FailPendingAssignment();
             AgentIsChecking = false;
             (AgentStart as RelayCommand)?.RaiseCanExecuteChanged();
             (AgentStop as RelayCommand)?.RaiseCanExecuteChanged();
         }
+    }
+
+    /// <summary>
+    /// An assignment still stashed when its start ends was never launched (a failed check, a refused
+    /// launch or an error): it is failed, so its lease closes and later assignments are taken.
+    /// </summary>
+    private void FailPendingAssignment()
+    {
+        if (_pendingAssignment is not { } stale) return;
+        _pendingAssignment = null;
+        _pendingAssignmentWorkDir = null;
+        _ = _dispatch.FailRunAsync(stale.Id, "tento stroj přidělený běh nespustil: " + AgentStatus);
+        NotifyAgentLaunchStateChanged();
     }
 
     private async Task StartAgentAsync(string? overrideWorkDir = null)

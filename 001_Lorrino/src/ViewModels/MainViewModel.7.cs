@@ -307,7 +307,11 @@ namespace Lorrino.ViewModels
                 var folderName = depth == 0 ? Path.GetFileName(dir.TrimEnd(Path.DirectorySeparatorChar)) : Path.GetFileName(dir);
                 BrowserFileTree.Add($"{indent}📁 {folderName}");
                 foreach (var sub in Directory.GetDirectories(dir).OrderBy(d => d))
-                    WalkDirectory(sub, depth + 1);
+                {
+                    // An unreadable folder is listed empty and the walk goes on.
+                    try { WalkDirectory(sub, depth + 1); }
+                    catch (Exception ex) when (ex is UnauthorizedAccessException or IOException) { }
+                }
                 foreach (var file in Directory.GetFiles(dir).OrderBy(f => f))
                     BrowserFileTree.Add($"{indent}    📄 {Path.GetFileName(file)}");
             }
@@ -530,6 +534,7 @@ namespace Lorrino.ViewModels
                 ResumeCurrentStep = "—";
                 ResumeLastAction = "";
                 ResumeProgress = 0;
+                ResumeStatsDone = ResumeStatsInProgress = ResumeStatsRemaining = ResumeStatsInterrupted = 0;
                 ResumeContinueHereStatus = "—";
                 ResumeContinueHereColor = new SolidColorBrush(Color.FromRgb(108, 112, 134));
                 ResumePromptPreview = "";

@@ -120,6 +120,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         NotifyProjectActivityChanged();
         Raise(nameof(ResumeCanLaunch));
+        (CheckAgentLaunch as RelayCommand)?.RaiseCanExecuteChanged();
         (AgentStart as RelayCommand)?.RaiseCanExecuteChanged();
         (LaunchResume as RelayCommand)?.RaiseCanExecuteChanged();
         (ResumeProject as RelayCommand)?.RaiseCanExecuteChanged();
@@ -293,7 +294,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
     private void PrepareRecoveredRun(RecoverableRun? run)
     {
-        if (run == null || AgentIsRunning || RunnerIsRunning || AgentIsChecking || RunnerIsChecking) return;
+        if (run == null || !CanLaunchAgentWorkflow) return;
         // A journal entry whose folder has gone cannot be prepared. Nothing is changed apart from
         // the notice.
         if (!Directory.Exists(run.WorkingDirectory))

@@ -66,7 +66,7 @@ public sealed class PhaseViewModel : ObservableObject
 
     /// <summary>
     /// Plans do not notify their phase on their own, so callers must invoke this after changing a
-    /// plan's Done state or the collection. StatusIcon is not raised here.
+    /// plan's Done state or the collection.
     /// </summary>
     public void RefreshStatus()
     {
@@ -75,6 +75,7 @@ public sealed class PhaseViewModel : ObservableObject
         Raise(nameof(ProgressPercent));
         Raise(nameof(Status));
         Raise(nameof(StatusText));
+        Raise(nameof(StatusIcon));
         Raise(nameof(ProgressBarColor));
     }
 }

@@ -48,14 +48,14 @@ public sealed class PostPhaseRitualViewModel : ObservableObject
     public bool IsComplete
     {
         get => _isComplete;
-        private set => Set(ref _isComplete, value);
+        private set { Set(ref _isComplete, value); Raise(nameof(IsCompleteAndNotBlocked)); }
     }
 
     /// <summary>True when the ritual was halted by a required step failure.</summary>
     public bool IsBlocked
     {
         get => _isBlocked;
-        private set => Set(ref _isBlocked, value);
+        private set { Set(ref _isBlocked, value); Raise(nameof(IsCompleteAndNotBlocked)); }
     }
 
     /// <summary>Index of the step currently being executed (-1 = not started).</summary>

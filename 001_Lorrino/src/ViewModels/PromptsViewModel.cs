@@ -224,9 +224,9 @@ namespace Lorrino.ViewModels
                 // without one.
                 Directory.CreateDirectory(promptsDir);
                 File.WriteAllText(filePath, EditorText);
-                Status = $"Uloženo do .planning/prompts/{fileName}.md.";
 
                 RefreshPrompts(_projectRoot);
+                Status = $"Uloženo do .planning/prompts/{fileName}.md.";
                 // Set after the refresh so the editor title matches the saved file name and a
                 // second save overwrites the same file rather than creating another.
                 EditorTitle = fileName;

@@ -11,6 +11,8 @@ public partial class AgentView : UserControl
 
     // Guards the VM <-> pane wiring so a detach/reattach doesn't stack duplicate handlers.
     private bool _wired;
+    // The view model the handlers were wired to; Unloaded unwires it even when DataContext is gone.
+    private MainViewModel _vm;
 
     public AgentView()
     {
@@ -25,6 +27,7 @@ public partial class AgentView : UserControl
         // A load without a MainViewModel, or a repeated load while wired, does nothing.
         if (vm == null || _wired) return;
         _wired = true;
+        _vm = vm;
 
         // The pane is created once and kept across unloads, so a later load reattaches the same
         // pane instead of asking the VM for a new one.
@@ -41,7 +44,7 @@ public partial class AgentView : UserControl
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
-        var vm = DataContext as MainViewModel;
+        var vm = _vm;
         if (vm == null || !_wired) return;
         _wired = false;
 
@@ -92,7 +95,10 @@ public partial class AgentView : UserControl
 
     private void OnProcessExited(int exitCode)
     {
-        if (DataContext is not MainViewModel vm) return;
-        Avalonia.Threading.Dispatcher.UIThread.Invoke(() => vm.OnAgentProcessExited(exitCode));
+        // DataContext is read on the UI thread.
+        Avalonia.Threading.Dispatcher.UIThread.Invoke(() =>
+        {
+            if (DataContext is MainViewModel vm) vm.OnAgentProcessExited(exitCode);
+        });
     }
 }

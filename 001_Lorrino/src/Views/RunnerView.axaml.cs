@@ -20,6 +20,8 @@ public partial class RunnerView : UserControl
     /// Unloaded undoes exactly one wiring.
     /// </summary>
     private bool _wired;
+    // The view model the handlers were wired to; Unloaded unwires it even when DataContext is gone.
+    private MainViewModel? _vm;
 
     public RunnerView()
     {
@@ -35,6 +37,7 @@ public partial class RunnerView : UserControl
         if (DataContext is not MainViewModel vm) return;
         if (_wired) return;
         _wired = true;
+        _vm = vm;
         // The pane is created once per view and kept across unload, so reloading re-attaches the
         // same terminal.
         _pane ??= vm.CreateTerminal();
@@ -49,7 +52,7 @@ public partial class RunnerView : UserControl
 
     private void OnUnloaded(object? sender, RoutedEventArgs e)
     {
-        if (DataContext is not MainViewModel vm) return;
+        if (_vm is not { } vm) return;
         if (!_wired) return;
         _wired = false;
         vm.RunnerStartRequested -= OnRunnerStartRequested;
@@ -92,8 +95,11 @@ public partial class RunnerView : UserControl
 
     private void OnProcessExited(int exitCode)
     {
-        if (DataContext is not MainViewModel vm) return;
-        // Invoke blocks the caller until the view model has handled the exit code.
-        Dispatcher.UIThread.Invoke(() => vm.OnRunnerProcessExited(exitCode));
+        // Invoke blocks the caller until the view model has handled the exit code; DataContext is
+        // read on the UI thread.
+        Dispatcher.UIThread.Invoke(() =>
+        {
+            if (DataContext is MainViewModel vm) vm.OnRunnerProcessExited(exitCode);
+        });
     }
 }
