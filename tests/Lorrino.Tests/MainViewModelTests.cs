@@ -83,27 +83,35 @@ public sealed class MainViewModelTests : IDisposable
         Assert.Null(new AuthService().LoadPersistedToken());
     }
 
+    private static Task MachineListedAsync(MainViewModel tab) =>
+        Wait.Until(() => { tab.GoAccount.Execute(null); Thread.Sleep(100); return tab.MyRunners.Count == 1; });
+
+    /// <summary>Assigns a run to the tab's machine (the stand-in's test-only call) and waits until the tab has failed it.</summary>
+    private async Task AssignedRunIsFailedAsync(MainViewModel tab, string agent)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", tab.License!.SessionToken);
+        var run = await (await http.PostAsJsonAsync(_server.Url + "/v1/test/assignment",
+            new { runner_id = tab.MyRunners[0].Id, agent, task = "Úkol" }, TestContext.Current.CancellationToken))
+            .Content.ReadFromJsonAsync<JsonElement>(TestContext.Current.CancellationToken);
+        var url = _server.Url + "/v1/test/runs/" + run.GetProperty("id").GetString();
+        await Wait.Until(() => http.GetFromJsonAsync<JsonElement>(url).Result.GetProperty("status").GetString() == "failed", 10_000);
+    }
+
     [AvaloniaFact]
     public async Task AfterSignOutTheNextSignInPollsTheMachinesWorkWithItsOwnAccount()
     {
         var tab = NewTab();
-        Task MachineListedAsync() => Wait.Until(() => { tab.GoAccount.Execute(null); Thread.Sleep(100); return tab.MyRunners.Count == 1; });
         await SignUpAsync(tab);
-        await MachineListedAsync();
+        await MachineListedAsync(tab);
         tab.LogoutCommand.Execute(null);
         await Wait.Until(() => !tab.IsAuthenticated);
         await SignUpAsync(tab);
-        await MachineListedAsync();
+        await MachineListedAsync(tab);
 
         // The old poll would wait out its long poll on the first account's machine before this one's work is fetched.
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", tab.License!.SessionToken);
-        var run = await (await http.PostAsJsonAsync(_server.Url + "/v1/test/assignment",
-            new { runner_id = tab.MyRunners[0].Id, agent = "claude", task = "Úkol" }, TestContext.Current.CancellationToken))
-            .Content.ReadFromJsonAsync<JsonElement>(TestContext.Current.CancellationToken);
-        var url = _server.Url + "/v1/test/runs/" + run.GetProperty("id").GetString();
         // No project is open, so the tab takes the run and fails it.
-        await Wait.Until(() => http.GetFromJsonAsync<JsonElement>(url).Result.GetProperty("status").GetString() == "failed", 10_000);
+        await AssignedRunIsFailedAsync(tab, "claude");
     }
 
     [AvaloniaFact]
@@ -112,17 +120,10 @@ public sealed class MainViewModelTests : IDisposable
         var tab = NewTab();
         await SignUpAsync(tab);
         tab.SelectedProjectPath = _dir;
-        await Wait.Until(() => { tab.GoAccount.Execute(null); Thread.Sleep(100); return tab.MyRunners.Count == 1; });
-        using var http = new HttpClient();
-        http.DefaultRequestHeaders.Authorization = new("Bearer", tab.License!.SessionToken);
+        await MachineListedAsync(tab);
 
         // No agent screen is open, so the harness start is refused after it was taken.
-        var run = await (await http.PostAsJsonAsync(_server.Url + "/v1/test/assignment",
-            new { runner_id = tab.MyRunners[0].Id, agent = "lh-harness", task = "Úkol" }, TestContext.Current.CancellationToken))
-            .Content.ReadFromJsonAsync<JsonElement>(TestContext.Current.CancellationToken);
-        var url = _server.Url + "/v1/test/runs/" + run.GetProperty("id").GetString();
-
-        await Wait.Until(() => http.GetFromJsonAsync<JsonElement>(url).Result.GetProperty("status").GetString() == "failed", 10_000);
+        await AssignedRunIsFailedAsync(tab, "lh-harness");
         Assert.False(tab.IsProjectLocked);
     }
 
